@@ -379,24 +379,24 @@ public partial class App : Application
 
             switch (diag.State)
             {
-                case DatabaseInstaller.InstallState.UpToDate:
+                case DatabaseInstaller.InstallState.Ready:
                     break;
 
-                case DatabaseInstaller.InstallState.Outdated:
+                case DatabaseInstaller.InstallState.TablesMissing:
                     // An upgrade failure is only logged. Startup then continues on the current
                     // schema.
                     try { await installer.EnsureSchemaUpToDateAsync(); }
                     catch (Exception ex) { WriteCrashLog("Schema upgrade failed", ex); }
                     break;
 
-                case DatabaseInstaller.InstallState.Empty:
+                case DatabaseInstaller.InstallState.DatabaseMissing:
                 case DatabaseInstaller.InstallState.Unknown:
                     // An install failure goes to the outer catch, which reports it. Startup then
                     // goes on.
                     await installer.InstallAsync();
                     break;
 
-                case DatabaseInstaller.InstallState.Inaccessible:
+                case DatabaseInstaller.InstallState.ServerUnreachable:
                     // The local database file can't be opened or created. Log the reason and
                     // ask the user to move the app folder somewhere writable.
                     WriteCrashLog("Database not accessible", new InvalidOperationException(diag.Message));

@@ -145,11 +145,11 @@ public partial class BulkEditViewModel : ObservableObject
     /// <summary>Built once because nothing about it depends on the schedules being edited.</summary>
     public ObservableCollection<CompressionType> CompressionOptions { get; } = new()
     {
-        CompressionType.Default,
+        CompressionType.None,
         CompressionType.Zip
     };
     [ObservableProperty] private bool deleteBakAfterZip;
-    public bool ZipOptionsEnabled => CompressionType != CompressionType.Default;
+    public bool ZipOptionsEnabled => CompressionType != CompressionType.None;
 
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanApply))] private bool isBusy;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanApply))] private bool isLoaded;
@@ -219,7 +219,7 @@ public partial class BulkEditViewModel : ObservableObject
 
             // One non-backup schedule rejects the whole selection rather than being skipped, and
             // IsLoaded stays false.
-            var notBackup = _targets.Where(t => t.JobKind != JobKind.DatabaseBackup).ToList();
+            var notBackup = _targets.Where(t => t.JobKind != JobKind.BackupDatabase).ToList();
             if (notBackup.Count > 0)
             {
                 SetError("Only database backup schedules can be edited together. Untick these schedules first:\n"
@@ -351,7 +351,7 @@ public partial class BulkEditViewModel : ObservableObject
         IsEnabled = s.IsEnabled;
 
         UseFixedTime = s.ScheduleType == ScheduleType.FixedTime;
-        UseEveryNHours = s.ScheduleType == ScheduleType.EveryXHours;
+        UseEveryNHours = s.ScheduleType == ScheduleType.EveryNHours;
         // A schedule with no FixedTime keeps the dialog's current value, 02:00 today by default.
         if (s.FixedTime is { } ft)
         {
@@ -384,7 +384,7 @@ public partial class BulkEditViewModel : ObservableObject
         SelectedSqlCompression = SqlCompressionChoices.FirstOrDefault(c => c.Value == s.SqlCompressionMode)
                                  ?? SqlCompressionChoices.FirstOrDefault();
         // The picker offers only Default and Zip, so any other stored type is shown as Zip.
-        CompressionType = s.CompressionType == CompressionType.Default ? CompressionType.Default : CompressionType.Zip;
+        CompressionType = s.CompressionType == CompressionType.None ? CompressionType.None : CompressionType.Zip;
         DeleteBakAfterZip = s.DeleteBakAfterZip;
 
         UploadToSsp = s.UploadToSsp;
@@ -439,7 +439,7 @@ public partial class BulkEditViewModel : ObservableObject
             // TimeOnly.FromDateTime keeps only the time of day. The date part of FixedTimeValue is
             // ignored.
             runTime = new BulkRunTimeChange(
-                UseFixedTime ? ScheduleType.FixedTime : ScheduleType.EveryXHours,
+                UseFixedTime ? ScheduleType.FixedTime : ScheduleType.EveryNHours,
                 UseFixedTime ? TimeOnly.FromDateTime(FixedTimeValue) : null,
                 UseEveryNHours ? IntervalHours : null);
         }
@@ -595,26 +595,26 @@ public partial class BulkEditViewModel : ObservableObject
     /// <summary>Fills the seven day boxes.</summary>
     private void SetDays(DaysOfWeekFlags d)
     {
-        Monday = (d & DaysOfWeekFlags.Monday) != 0;
-        Tuesday = (d & DaysOfWeekFlags.Tuesday) != 0;
-        Wednesday = (d & DaysOfWeekFlags.Wednesday) != 0;
-        Thursday = (d & DaysOfWeekFlags.Thursday) != 0;
-        Friday = (d & DaysOfWeekFlags.Friday) != 0;
-        Saturday = (d & DaysOfWeekFlags.Saturday) != 0;
-        Sunday = (d & DaysOfWeekFlags.Sunday) != 0;
+        Monday = (d & DaysOfWeekFlags.Mon) != 0;
+        Tuesday = (d & DaysOfWeekFlags.Tue) != 0;
+        Wednesday = (d & DaysOfWeekFlags.Wed) != 0;
+        Thursday = (d & DaysOfWeekFlags.Thu) != 0;
+        Friday = (d & DaysOfWeekFlags.Fri) != 0;
+        Saturday = (d & DaysOfWeekFlags.Sat) != 0;
+        Sunday = (d & DaysOfWeekFlags.Sun) != 0;
     }
 
     /// <summary>Reads the seven day boxes back into a single value.</summary>
     private DaysOfWeekFlags CombineDays()
     {
         var d = DaysOfWeekFlags.None;
-        if (Monday) d |= DaysOfWeekFlags.Monday;
-        if (Tuesday) d |= DaysOfWeekFlags.Tuesday;
-        if (Wednesday) d |= DaysOfWeekFlags.Wednesday;
-        if (Thursday) d |= DaysOfWeekFlags.Thursday;
-        if (Friday) d |= DaysOfWeekFlags.Friday;
-        if (Saturday) d |= DaysOfWeekFlags.Saturday;
-        if (Sunday) d |= DaysOfWeekFlags.Sunday;
+        if (Monday) d |= DaysOfWeekFlags.Mon;
+        if (Tuesday) d |= DaysOfWeekFlags.Tue;
+        if (Wednesday) d |= DaysOfWeekFlags.Wed;
+        if (Thursday) d |= DaysOfWeekFlags.Thu;
+        if (Friday) d |= DaysOfWeekFlags.Fri;
+        if (Saturday) d |= DaysOfWeekFlags.Sat;
+        if (Sunday) d |= DaysOfWeekFlags.Sun;
         return d;
     }
 

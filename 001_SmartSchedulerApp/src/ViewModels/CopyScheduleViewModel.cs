@@ -104,7 +104,7 @@ public partial class CopyScheduleViewModel : ObservableObject
                 SetError($"Schedule {sourceJobId} was not found.");
                 return;
             }
-            if (_source.JobKind != JobKind.DatabaseBackup)
+            if (_source.JobKind != JobKind.BackupDatabase)
             {
                 SetError("Only database backup schedules can be copied to other databases.");
                 return;
@@ -497,7 +497,7 @@ public partial class CopyScheduleViewModel : ObservableObject
 
         // Any type other than Interval shows the fixed time, with "--:--" if it is null. Interval
         // hours print like 1.5 → "1.5" and 2 → "2", and null prints as 0.
-        return s.ScheduleType != ScheduleType.Interval
+        return s.ScheduleType != ScheduleType.EveryNHours
             ? $"{days} at {s.FixedTime?.ToString("HH:mm") ?? "--:--"}"
             : $"{days}, every {s.IntervalHours.GetValueOrDefault():0.##} hour(s)";
     }

@@ -162,7 +162,7 @@ public partial class DashboardViewModel : ObservableObject
             // live. When nothing is running a single latest-LogId comparison skips
             // the dashboard refresh unless something changed.
             var anyRunning = await db.Schedules.AsNoTracking()
-                .AnyAsync(s => s.LastStatus == JobStatus.RunningUploading);
+                .AnyAsync(s => s.LastStatus == JobStatus.Running);
             // Casting to long? makes Max return null on an empty table instead of throwing. Null
             // then equals the initial _shownLatestLogId.
             var latestLogId = await db.ExecutionLogs.MaxAsync(l => (long?)l.LogId);
@@ -225,7 +225,7 @@ public partial class DashboardViewModel : ObservableObject
             // Fast sentinel: is any job currently in flight? If yes, this guarantees
             // a refresh this tick so the Live Activity badges / progress bar update.
             var anyRunning = await db.Schedules.AsNoTracking()
-                .AnyAsync(s => s.LastStatus == JobStatus.RunningUploading);
+                .AnyAsync(s => s.LastStatus == JobStatus.Running);
 
             // Fast sentinel: the newest log id overall — changes whenever ANY job
             // (manual, scheduled, or a reactive watcher-driven run) finishes.
@@ -260,12 +260,12 @@ public partial class DashboardViewModel : ObservableObject
                 RunsToday = trendRows.Count(l => l.StartedAt >= today);
                 IssuesToday = trendRows.Count(l => l.StartedAt >= today &&
                                                    (l.Status == ExecutionStatus.Failed ||
-                                                    l.Status == ExecutionStatus.Partial));
+                                                    l.Status == ExecutionStatus.SuccessWithError));
                 // Skipped runs are left out of the success rate. For example, 8 success, 1
                 // partial, 1 failed and 2 skipped gives 8/10 = 80%.
                 var recentTrendRows = trendRows.Where(l => l.Status != ExecutionStatus.Skipped).ToList();
                 var headlineSuccess = recentTrendRows.Count(l => l.Status == ExecutionStatus.Success);
-                var headlinePartial = recentTrendRows.Count(l => l.Status == ExecutionStatus.Partial);
+                var headlinePartial = recentTrendRows.Count(l => l.Status == ExecutionStatus.SuccessWithError);
                 var headlineFailed = recentTrendRows.Count(l => l.Status == ExecutionStatus.Failed);
                 TrendSuccessRate = recentTrendRows.Count == 0
                     ? "—"
@@ -285,7 +285,7 @@ public partial class DashboardViewModel : ObservableObject
                     {
                         d.Date,
                         Success = d.Logs.Count(l => l.Status == ExecutionStatus.Success),
-                        Partial = d.Logs.Count(l => l.Status == ExecutionStatus.Partial),
+                        Partial = d.Logs.Count(l => l.Status == ExecutionStatus.SuccessWithError),
                         Failed = d.Logs.Count(l => l.Status == ExecutionStatus.Failed)
                     })
                     .ToList();
@@ -604,7 +604,7 @@ public partial class DashboardViewModel : ObservableObject
 
         rows = rows
             .OrderByDescending(r => r.NeedsAttention)
-            .ThenByDescending(r => r.LastStatus == JobStatus.RunningUploading)
+            .ThenByDescending(r => r.LastStatus == JobStatus.Running)
             .ThenByDescending(r => r.IsEnabled)
             .ThenBy(r => r.Name)
             .ToList();
@@ -659,12 +659,12 @@ public partial class DashboardViewModel : ObservableObject
         HasSizeTrend = SizeTrend.Count > 0;
     }
 
-    private static bool IsIssue(ExecutionLog? log) => log?.Status is ExecutionStatus.Failed or ExecutionStatus.Partial;
+    private static bool IsIssue(ExecutionLog? log) => log?.Status is ExecutionStatus.Failed or ExecutionStatus.SuccessWithError;
 
     private static DateTime? EstimateNextRun(Schedule schedule, DateTime now)
     {
         if (!schedule.IsEnabled) return null;
-        if (schedule.ScheduleType == ScheduleType.Interval && schedule.IntervalHours is > 0)
+        if (schedule.ScheduleType == ScheduleType.EveryNHours && schedule.IntervalHours is > 0)
         {
             var interval = TimeSpan.FromHours((double)schedule.IntervalHours.Value);
             // A schedule that has never run is shown as due now.
@@ -674,7 +674,7 @@ public partial class DashboardViewModel : ObservableObject
             return next;
         }
 
-        if (schedule.ScheduleType != ScheduleType.Fixed || schedule.FixedTime is null) return null;
+        if (schedule.ScheduleType != ScheduleType.FixedTime || schedule.FixedTime is null) return null;
         // Offsets 0 to 7 cover eight days, so the same weekday next week is still reached after
         // today's time has passed. This returns null if no weekday flag is set.
         for (var offset = 0; offset <= 7; offset++)
@@ -692,13 +692,13 @@ public partial class DashboardViewModel : ObservableObject
         if (schedule.IsDaily) return true;
         var flag = day switch
         {
-            DayOfWeek.Monday => DaysOfWeekFlags.Monday,
-            DayOfWeek.Tuesday => DaysOfWeekFlags.Tuesday,
-            DayOfWeek.Wednesday => DaysOfWeekFlags.Wednesday,
-            DayOfWeek.Thursday => DaysOfWeekFlags.Thursday,
-            DayOfWeek.Friday => DaysOfWeekFlags.Friday,
-            DayOfWeek.Saturday => DaysOfWeekFlags.Saturday,
-            DayOfWeek.Sunday => DaysOfWeekFlags.Sunday,
+            DayOfWeek.Monday => DaysOfWeekFlags.Mon,
+            DayOfWeek.Tuesday => DaysOfWeekFlags.Tue,
+            DayOfWeek.Wednesday => DaysOfWeekFlags.Wed,
+            DayOfWeek.Thursday => DaysOfWeekFlags.Thu,
+            DayOfWeek.Friday => DaysOfWeekFlags.Fri,
+            DayOfWeek.Saturday => DaysOfWeekFlags.Sat,
+            DayOfWeek.Sunday => DaysOfWeekFlags.Sun,
             _ => DaysOfWeekFlags.None
         };
         return (schedule.DaysOfWeek & flag) != DaysOfWeekFlags.None;

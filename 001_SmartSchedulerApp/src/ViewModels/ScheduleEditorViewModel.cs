@@ -281,7 +281,7 @@ public partial class ScheduleEditorViewModel : ObservableObject
         // kept for a later switch to a server that can.
         ApplyCompressionRule();
         VerifyBackupAfterCreation = s.VerifyBackupAfterCreation;
-        UseFixedTime = s.ScheduleType == ScheduleType.Fixed; UseEveryNHours = s.ScheduleType == ScheduleType.Interval;
+        UseFixedTime = s.ScheduleType == ScheduleType.FixedTime; UseEveryNHours = s.ScheduleType == ScheduleType.EveryNHours;
         // Only the time of day matters. The saved time is placed on today's date for the picker.
         if (s.FixedTime is not null) FixedTimeValue = DateTime.Today.Add(s.FixedTime.Value.ToTimeSpan());
         IntervalHours = s.IntervalHours ?? 6m;
@@ -535,7 +535,7 @@ public partial class ScheduleEditorViewModel : ObservableObject
                 s.DeleteAfterUpload = false; s.ReplaceSameNameOnUpload = false;
             }
 
-            s.ScheduleType = UseFixedTime ? ScheduleType.Fixed : ScheduleType.Interval;
+            s.ScheduleType = UseFixedTime ? ScheduleType.FixedTime : ScheduleType.EveryNHours;
             s.FixedTime = UseFixedTime ? TimeOnly.FromDateTime(FixedTimeValue) : null;
             s.IntervalHours = UseEveryNHours ? IntervalHours : null;
             s.IsDaily = EveryDay;
@@ -676,18 +676,18 @@ public partial class ScheduleEditorViewModel : ObservableObject
     // ── helpers ───────────────────────────────────────────────
     private void SetDays(DaysOfWeekFlags d)
     {
-        Monday = (d & DaysOfWeekFlags.Monday) != 0; Tuesday = (d & DaysOfWeekFlags.Tuesday) != 0;
-        Wednesday = (d & DaysOfWeekFlags.Wednesday) != 0; Thursday = (d & DaysOfWeekFlags.Thursday) != 0;
-        Friday = (d & DaysOfWeekFlags.Friday) != 0; Saturday = (d & DaysOfWeekFlags.Saturday) != 0;
-        Sunday = (d & DaysOfWeekFlags.Sunday) != 0;
+        Monday = (d & DaysOfWeekFlags.Mon) != 0; Tuesday = (d & DaysOfWeekFlags.Tue) != 0;
+        Wednesday = (d & DaysOfWeekFlags.Wed) != 0; Thursday = (d & DaysOfWeekFlags.Thu) != 0;
+        Friday = (d & DaysOfWeekFlags.Fri) != 0; Saturday = (d & DaysOfWeekFlags.Sat) != 0;
+        Sunday = (d & DaysOfWeekFlags.Sun) != 0;
     }
     private DaysOfWeekFlags CombineDays()
     {
         var d = DaysOfWeekFlags.None;
-        if (Monday) d |= DaysOfWeekFlags.Monday; if (Tuesday) d |= DaysOfWeekFlags.Tuesday;
-        if (Wednesday) d |= DaysOfWeekFlags.Wednesday; if (Thursday) d |= DaysOfWeekFlags.Thursday;
-        if (Friday) d |= DaysOfWeekFlags.Friday; if (Saturday) d |= DaysOfWeekFlags.Saturday;
-        if (Sunday) d |= DaysOfWeekFlags.Sunday;
+        if (Monday) d |= DaysOfWeekFlags.Mon; if (Tuesday) d |= DaysOfWeekFlags.Tue;
+        if (Wednesday) d |= DaysOfWeekFlags.Wed; if (Thursday) d |= DaysOfWeekFlags.Thu;
+        if (Friday) d |= DaysOfWeekFlags.Fri; if (Saturday) d |= DaysOfWeekFlags.Sat;
+        if (Sunday) d |= DaysOfWeekFlags.Sun;
         return d;
     }
 

@@ -18,7 +18,7 @@ public partial class ScheduleRowViewModel(Schedule schedule, string defaultServe
 
     /// <summary>Stored-procedure schedules show their connection's server name, or the connection id, or else the default server passed at construction; everything else shows nothing.</summary>
     public string ServerDisplay { get; } =
-        schedule.JobKind == JobKind.StoredProcedure
+        schedule.JobKind == JobKind.BackupDatabase
             ? schedule.SqlConnection?.ServerName ?? (schedule.SqlConnectionId.HasValue ? $"#{schedule.SqlConnectionId}" : defaultServerName)
             : "";
 
@@ -37,7 +37,7 @@ public partial class ScheduleRowViewModel(Schedule schedule, string defaultServe
         if (!s.IsDaily) return s.DaysOfWeek == DaysOfWeekFlags.None ? "No days" : DescribeDayList(s.DaysOfWeek);
         // All three conditions must hold for the copies suffix; otherwise copy days are hidden and
         // the row shows just "Every day".
-        return s.JobKind == JobKind.StoredProcedure && s.OrganizeByDay && s.DailyCopyDays != DaysOfWeekFlags.None
+        return s.JobKind == JobKind.BackupDatabase && s.OrganizeByDay && s.DailyCopyDays != DaysOfWeekFlags.None
             ? $"Every day (copies: {DescribeDayList(s.DailyCopyDays)})"
             : "Every day";
     }
@@ -46,13 +46,13 @@ public partial class ScheduleRowViewModel(Schedule schedule, string defaultServe
     /// duplicating the switch there.</summary>
     public static string DescribeScheduleType(ScheduleType type) => type switch
     {
-        ScheduleType.FixedTimes => "Fixed time",
-        ScheduleType.LoopHours => "Every N hours",
+        ScheduleType.FixedTime => "Fixed time",
+        ScheduleType.EveryNHours => "Every N hours",
         _ => type.ToString(),
     };
 
     private static readonly DaysOfWeekFlags[] WeekOrder =
-        [DaysOfWeekFlags.Sunday, DaysOfWeekFlags.Monday, DaysOfWeekFlags.Tuesday, DaysOfWeekFlags.Wednesday, DaysOfWeekFlags.Thursday, DaysOfWeekFlags.Friday, DaysOfWeekFlags.Saturday];
+        [DaysOfWeekFlags.Sun, DaysOfWeekFlags.Mon, DaysOfWeekFlags.Tue, DaysOfWeekFlags.Wed, DaysOfWeekFlags.Thu, DaysOfWeekFlags.Fri, DaysOfWeekFlags.Sat];
 
     /// <summary>The whole week (127) and the weekdays (31) collapse to shorthand; anything else is the day list joined with <c>", "</c> in <see cref="WeekOrder"/> order.</summary>
     private static string DescribeDayList(DaysOfWeekFlags days)

@@ -303,7 +303,7 @@ namespace SmartScheduler.App.ViewModels
                 return;
             }
 
-            var nonBackup = targets.Where(t => t.Schedule.JobKind != Core.Data.Enums.JobKind.DatabaseBackup).ToList();
+            var nonBackup = targets.Where(t => t.Schedule.JobKind != Core.Data.Enums.JobKind.BackupDatabase).ToList();
             if (nonBackup.Count > 0)
             {
                 // Only database backup schedules can be edited together, so refuse and say which
@@ -334,7 +334,7 @@ namespace SmartScheduler.App.ViewModels
         /// The == on the nullable kind is false when nothing is selected, so only a selected backup
         /// schedule can be copied.
         /// </summary>
-        public bool CanCopy => !IsBusy && (SelectedSchedule?.Schedule.JobKind == Core.Data.Enums.JobKind.DatabaseBackup);
+        public bool CanCopy => !IsBusy && (SelectedSchedule?.Schedule.JobKind == Core.Data.Enums.JobKind.BackupDatabase);
 
         [RelayCommand]
         private async Task DeleteAsync()
@@ -557,7 +557,7 @@ namespace SmartScheduler.App.ViewModels
 
                 // PartiallyCompleted is checked first so it gets its own message whatever Success
                 // holds.
-                var outcome = result.Status == Core.Data.Enums.ExecutionStatus.PartiallyCompleted
+                var outcome = result.Status == Core.Data.Enums.ExecutionStatus.SuccessWithError
                     ? $"JobId={jobId} partially completed: {result.ErrorMessage}"
                     : result.Success
                         ? $"JobId={jobId} completed in {result.Duration.TotalSeconds:N1}s ({result.BackupSizeBytes:N0} bytes)"

@@ -19,6 +19,7 @@ public class CompressorFactory
     public ICompressor Create(CompressionType type) => type switch
     {
         CompressionType.None      => _services.GetRequiredService<NoopCompressor>(),
+        CompressionType.Zip       => _services.GetRequiredService<BuiltInZipCompressor>(),
         CompressionType.BandiZip  => _services.GetRequiredService<BuiltInZipCompressor>(),
         CompressionType.SevenZip  => _services.GetRequiredService<BuiltInZipCompressor>(),
         _                         => _services.GetRequiredService<NoopCompressor>()

@@ -137,7 +137,7 @@ public class BackupRetryService
             log.SspFileId = result.FileEntryHash;
             // A weekday copy error from the original run survives a successful upload: status
             // becomes PartialSuccess and that error stays in ErrorMessage.
-            log.Status = string.IsNullOrEmpty(log.WeekdayCopyError) ? ExecutionStatus.Success : ExecutionStatus.PartialSuccess;
+            log.Status = string.IsNullOrEmpty(log.WeekdayCopyError) ? ExecutionStatus.Success : ExecutionStatus.SuccessWithError;
             log.FailureStage = string.IsNullOrEmpty(log.WeekdayCopyError) ? null : ExecutionFailureStage.WeekdayCopy;
             log.ErrorMessage = log.WeekdayCopyError;
             log.UploadError = null;
@@ -182,7 +182,7 @@ public class BackupRetryService
 
     private static bool IsRetryableUploadFailure(ExecutionLog log)
     {
-        bool isRetryableStatus = log.Status is ExecutionStatus.Failed or ExecutionStatus.Warning;
+        bool isRetryableStatus = log.Status is ExecutionStatus.Failed or ExecutionStatus.SuccessWithError;
         // A null FailureStage is treated the same as an Upload failure.
         bool isRetryableStage = log.FailureStage is null or ExecutionFailureStage.Upload;
         bool isRetryableUpload = log.UploadStatus is UploadStatus.Failed or UploadStatus.Unknown;

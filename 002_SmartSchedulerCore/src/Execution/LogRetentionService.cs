@@ -116,8 +116,8 @@ public class LogRetentionService
         // February 14:00, and only rows started strictly before it go.
         var deleted = await _db.ExecutionLogs
             .Where(l => l.StartedAt < cutoff
-                     && l.Status      != ExecutionStatus.InProgress
-                     && l.UploadStatus != UploadStatus.InProgress)
+                     && l.Status      != ExecutionStatus.Running
+                     && l.UploadStatus != UploadStatus.Uploading)
             .ExecuteDeleteAsync(ct);
 
         // The timestamp is written only after the delete returns, so a delete that throws leaves

@@ -384,8 +384,8 @@ namespace SmartScheduler.Core.Execution
         {
             if (!s.IsEnabled) return "switched off";
             // Only Database and UploadFolder schedules can run; every other kind is refused.
-            if (s.JobKind != JobKind.Database && s.JobKind != JobKind.UploadFolder) return "this task type cannot run";
-            if (s.JobKind == JobKind.Database && string.IsNullOrWhiteSpace(s.DatabaseName)) return "no database chosen";
+            if (s.JobKind != JobKind.BackupDatabase && s.JobKind != JobKind.UploadFolder) return "this task type cannot run";
+            if (s.JobKind == JobKind.BackupDatabase && string.IsNullOrWhiteSpace(s.DatabaseName)) return "no database chosen";
             return null;
         }
 

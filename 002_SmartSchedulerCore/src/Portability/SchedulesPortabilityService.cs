@@ -319,7 +319,7 @@ public class SchedulesPortabilityService
         PortableSchedule p, List<SqlServerConnection> sqlServers, List<string> warnings)
     {
         // Only SQL backup jobs that name a server get a connection row.
-        if (p.JobKind != JobKind.SqlBackup || string.IsNullOrWhiteSpace(p.SqlServerName))
+        if (p.JobKind != JobKind.BackupDatabase || string.IsNullOrWhiteSpace(p.SqlServerName))
         {
             return null;
         }

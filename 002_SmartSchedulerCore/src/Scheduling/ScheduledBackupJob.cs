@@ -98,7 +98,7 @@ public class ScheduledBackupJob : IJob
     {
         // Non-fixed-time schedules and non-cron triggers get null, and RunDay then falls back to
         // the MYT weekday of now.
-        if (schedule.ScheduleType != ScheduleType.Daily || schedule.FixedTime is null ||
+        if (schedule.ScheduleType != ScheduleType.FixedTime || schedule.FixedTime is null ||
             trigger is not ICronTrigger cron) return null;
         var wall = MalaysiaTime.FromUtc(utcNow);
         var tolerance = TimeSpan.FromMinutes(1);

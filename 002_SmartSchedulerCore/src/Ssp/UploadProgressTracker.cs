@@ -84,11 +84,11 @@ public class UploadProgressTracker
     /// True when the row is uploading and live progress is available.
     /// </summary>
     public static bool HasLiveProgress(UploadProgress? progress, UploadStatus? status) =>
-        status == UploadStatus.InProgress && progress is not null;
+        status == UploadStatus.Uploading && progress is not null;
 
     public static string? FormatDisplayText(UploadProgress? progress, UploadStatus? status)
     {
-        if (status == UploadStatus.InProgress && progress is not null)
+        if (status == UploadStatus.Uploading && progress is not null)
         {
             if (progress.Total > 0)
             {

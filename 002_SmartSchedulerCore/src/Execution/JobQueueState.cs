@@ -1,0 +1,7 @@
+namespace SmartScheduler.Core.Execution;
+
+public enum JobQueueState
+{
+    Waiting,
+    Running
+}

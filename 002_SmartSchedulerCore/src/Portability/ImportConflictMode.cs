@@ -1,0 +1,8 @@
+namespace SmartScheduler.Core.Portability;
+
+public enum ImportConflictMode
+{
+    Skip,
+    Overwrite,
+    AddAsNew
+}

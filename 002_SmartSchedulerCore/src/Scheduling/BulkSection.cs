@@ -1,0 +1,12 @@
+namespace SmartScheduler.Core.Scheduling;
+
+public enum BulkSection
+{
+    Status,
+    RunTime,
+    Days,
+    BackupFolder,
+    FileOptions,
+    Compression,
+    SspUpload
+}
