@@ -235,7 +235,7 @@ public class BackupRetryService
     /// Calls the action directly on the reporting thread; unlike Progress&lt;T&gt;, nothing is
     /// posted to a captured synchronization context.
     /// </summary>
-    private sealed class DelegateProgress<T> : IProgress<T>
+    internal sealed class DelegateProgress<T> : IProgress<T>
     {
         private readonly Action<T> _action;
         public DelegateProgress(Action<T> action) => _action = action;
