@@ -322,10 +322,10 @@ CREATE TABLE ""SqlServerConnection"" (
         // always does.
         return DifferentWhenPresent(row.Host, "smtp-mail.outlook.com")
             || DifferentWhenPresent(row.Port?.ToString(), "587")
-            || DifferentWhenPresent(row.Username, "no-reply@mailer.example")
-            || DifferentWhenPresent(row.FromAddress, "no-reply@mailer.example")
+            || DifferentWhenPresent(row.Username, "no-reply@notify.example")
+            || DifferentWhenPresent(row.FromAddress, "no-reply@notify.example")
             || DifferentWhenPresent(row.FromName, "SmartScheduler Alert", ignoreCase: false)
-            || DifferentWhenPresent(row.Domain, "mailer.example")
+            || DifferentWhenPresent(row.Domain, "notify.example")
             || DifferentWhenPresent(row.TargetName, "smtp.gmail.com")
             || !row.UseSecure;
     }
