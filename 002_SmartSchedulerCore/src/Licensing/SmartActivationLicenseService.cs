@@ -129,26 +129,26 @@ public class SmartActivationLicenseService : ILicenseService
             Status: LicenseStatus.Valid,
             ProductName: matchedProduct,
             ProductIsActivate: productIsActivate,
-            CompanyName: SafeStr(reader.ProductRegisteredToCompanyName),
-            CompanyRoc: SafeStr(reader.ProductRegisteredToCompanyROC),
-            SerialKey: SafeStr(reader.ProductSerialKey),
-            ActivateDate: SafeDate(reader.ProductActivationDate),
-            LicenseType: SafeStr(reader.ProductLicenseType),
-            UserCount: SafeInt(reader.ProductLicenseUserCount),
+            RegisteredCompanyName: SafeStr(reader.ProductRegisteredToCompanyName),
+            RegisteredCompanyRoc: SafeStr(reader.ProductRegisteredToCompanyROC),
+            ProductSerialKey: SafeStr(reader.ProductSerialKey),
+            ProductActivationDate: SafeDate(reader.ProductActivationDate),
+            ProductLicenseType: SafeStr(reader.ProductLicenseType),
+            ProductLicenseUserCount: SafeInt(reader.ProductLicenseUserCount),
             ProductIsBlock: productIsBlock ?? false,
-            BlockFromDate: blockFrom,
-            BlockMessage: blockMessage,
+            ProductBlockFromDate: blockFrom,
+            ProductBlockMessage: blockMessage,
             CoverIsSubscribe: coverIsSubscribe ?? false,
             CoverSerialKey: SafeStr(reader.CoverSerialKey),
-            CoverActivateDate: SafeDate(reader.CoverActivationDate),
+            CoverActivationDate: SafeDate(reader.CoverActivationDate),
             CoverExpiryDate: coverExpiry,
             CoverDaysToExpire: coverDays,
             CoverYearVersion: SafeInt(reader.CoverYearVersion),
-            SupportProvider: SafeStr(reader.ServiceProviderName),
-            SupportContact: SafeStr(reader.ServiceProviderContactPerson),
-            SupportPhone: SafeStr(reader.ServiceProviderTelephone),
-            SupportEmail: SafeStr(reader.ServiceProviderEmail),
-            SupportWebsite: SafeStr(reader.ServiceProviderWebSite));
+            ServiceProviderName: SafeStr(reader.ServiceProviderName),
+            ServiceProviderContactPerson: SafeStr(reader.ServiceProviderContactPerson),
+            ServiceProviderTelephone: SafeStr(reader.ServiceProviderTelephone),
+            ServiceProviderEmail: SafeStr(reader.ServiceProviderEmail),
+            ServiceProviderWebSite: SafeStr(reader.ServiceProviderWebSite));
 
         if (productIsBlock == true)
             return info with { Status = LicenseStatus.Blocked };
@@ -249,7 +249,7 @@ public class SmartActivationLicenseService : ILicenseService
                 LicenseStatus.Deactivated,
                 ProductName: $"SmartAcc subscription ({files.Count} file{(files.Count == 1 ? "" : "s")}, none active)",
                 ProductIsActivate: false,
-                LicenseFile: files[0]);
+                FoundLicenseFile: files[0]);
         }
 
         ScannedLicense               best;
@@ -461,22 +461,22 @@ public class SmartActivationLicenseService : ILicenseService
                 Status: status,
                 ProductName: ProductDescription ?? ProductCode ?? "SmartAcc product",
                 ProductIsActivate: IsActive,
-                CompanyName: CompanyName,
-                CompanyRoc: CompanyRoc,
-                SerialKey: SerialKey,
-                ActivateDate: ActivateDate,
-                LicenseType: LicenseType ?? (cover is null ? null : "Subscription"),
-                UserCount: UserCount,
+                RegisteredCompanyName: CompanyName,
+                RegisteredCompanyRoc: CompanyRoc,
+                ProductSerialKey: SerialKey,
+                ProductActivationDate: ActivateDate,
+                ProductLicenseType: LicenseType ?? (cover is null ? null : "Subscription"),
+                ProductLicenseUserCount: UserCount,
                 ProductIsBlock: IsBlock,
-                BlockFromDate: BlockFromDate,
-                BlockMessage: BlockMessage,
+                ProductBlockFromDate: BlockFromDate,
+                ProductBlockMessage: BlockMessage,
                 CoverIsSubscribe: cover is not null,
                 CoverSerialKey: cover?.SerialKey,
-                CoverActivateDate: cover?.CoverActivateDate,
+                CoverActivationDate: cover?.CoverActivateDate,
                 CoverExpiryDate: expiry,
                 CoverDaysToExpire: days,
                 CoverYearVersion: cover?.CoverVersion,
-                LicenseFile: File);
+                FoundLicenseFile: File);
         }
     }
 
