@@ -84,15 +84,15 @@ public partial class MainWindowViewModel : ObservableObject
 
         switch (info.Status)
         {
-            case LicenseStatus.CoverValid or LicenseStatus.CoverExpiringSoon or LicenseStatus.CoverExpired:
+            case LicenseStatus.Valid or LicenseStatus.ExpiringSoon or LicenseStatus.Expired:
                 ApplyCoverNotice(info);
                 break;
-            case LicenseStatus.GraceRefreshFailed:
+            case LicenseStatus.ReaderError:
                 LicenseBannerBackground = "#FFFAE6"; LicenseBannerForeground = "#6B5400";
                 LicenseBannerText = info.DisplayMessage;
                 IsLicenseBannerVisible = true;
                 break;
-            case LicenseStatus.Expired or LicenseStatus.Cancelled or LicenseStatus.WrongProduct:
+            case LicenseStatus.NotActivated or LicenseStatus.Deactivated or LicenseStatus.Blocked:
                 LicenseBannerBackground = "#FDECEC"; LicenseBannerForeground = "#9A1F1F";
                 LicenseBannerText = info.DisplayMessage;
                 IsLicenseBannerVisible = true;

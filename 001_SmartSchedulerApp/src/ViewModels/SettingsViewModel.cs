@@ -1406,28 +1406,28 @@ public partial class SettingsViewModel : ObservableObject
     {
         (LicenseStatusText, LicenseStatusColor) = info.Status switch
         {
-            LicenseStatus.ChildValid            => ("Active",            "#2D9B5E"),
-            LicenseStatus.ChildValidMasterBlock => ("Active",            "#2D9B5E"),
-            LicenseStatus.ChildValidMasterDelete => ("Active",           "#2D9B5E"),
-            LicenseStatus.ChildValidLicenseError => ("Active — check reader", "#B58A0B"),
-            LicenseStatus.ChildUnknown          => ("Not activated",     "#C0392B"),
-            LicenseStatus.ChildNotActivate      => ("Deactivated",       "#C0392B"),
-            LicenseStatus.ChildLicenseBlocked   => ("Blocked",           "#C0392B"),
+            LicenseStatus.Valid                 => ("Active",            "#2D9B5E"),
+            LicenseStatus.ExpiringSoon          => ("Active",            "#2D9B5E"),
+            LicenseStatus.Expired               => ("Active",            "#2D9B5E"),
+            LicenseStatus.ReaderError           => ("Active — check reader", "#B58A0B"),
+            LicenseStatus.NotActivated          => ("Not activated",     "#C0392B"),
+            LicenseStatus.Deactivated           => ("Deactivated",       "#C0392B"),
+            LicenseStatus.Blocked               => ("Blocked",           "#C0392B"),
             _                                   => ("Unknown",           "#7A7E89"),
         };
 
         LicenseAccessSummary = info.Status switch
         {
-            LicenseStatus.ChildValid or LicenseStatus.ChildValidMasterBlock
-            or LicenseStatus.ChildValidMasterDelete =>
+            LicenseStatus.Valid or LicenseStatus.ExpiringSoon
+            or LicenseStatus.Expired =>
                 "An activated EldeNix product license was found. SmartScheduler is ready to use.",
-            LicenseStatus.ChildValidLicenseError =>
+            LicenseStatus.ReaderError =>
                 "SmartScheduler remains available, but the local license reader needs attention.",
-            LicenseStatus.ChildUnknown =>
+            LicenseStatus.NotActivated =>
                 "Activate any EldeNix product license on this machine to use SmartScheduler.",
-            LicenseStatus.ChildNotActivate =>
+            LicenseStatus.Deactivated =>
                 "EldeNix license files were found, but none of their products is active.",
-            LicenseStatus.ChildLicenseBlocked =>
+            LicenseStatus.Blocked =>
                 "SmartScheduler access has been blocked by your service provider.",
             _ =>
                 "The EldeNix product license status could not be determined.",
@@ -1459,8 +1459,8 @@ public partial class SettingsViewModel : ObservableObject
         LicenseProviderWebsite= string.IsNullOrWhiteSpace(info.ServiceProviderWebSite)   ? "https://www.provider.example/" : info.ServiceProviderWebSite;
 
         // The reader-help panel and its detail appear only for the valid-but-reader-error status.
-        LicenseShowReaderHelp   = info.Status == LicenseStatus.ChildValidLicenseError;
-        LicenseReaderErrorDetail = info.Status == LicenseStatus.ChildValidLicenseError
+        LicenseShowReaderHelp   = info.Status == LicenseStatus.ReaderError;
+        LicenseReaderErrorDetail = info.Status == LicenseStatus.ReaderError
             ? (info.ErrorMessage ?? "(no detail returned by SLR)")
             : "";
     }
