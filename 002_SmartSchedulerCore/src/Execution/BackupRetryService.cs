@@ -113,7 +113,7 @@ public class BackupRetryService
         SspUploadResult result;
         try
         {
-            result = await _uploadService.UploadAsync(schedule.SspCredentialId.Value, candidate, uploadOverride: uploadOverride, progress: progress, ct: ct, overwriteWeekly: overwriteMode);
+            result = await _uploadService.UploadAsync(schedule.SspCredentialId.Value, candidate, remoteFileName: uploadOverride, bytesSent: progress, ct: ct, duplicateStrategy: overwriteMode);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

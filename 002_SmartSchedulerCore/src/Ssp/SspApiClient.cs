@@ -195,7 +195,7 @@ namespace SmartScheduler.Core.Ssp
             await EnsureSuccessAsync(res, ct);
         }
 
-        private static async Task<T> ReadJsonOrThrowAsync<T>(HttpResponseMessage res, CancellationToken ct)
+        internal static async Task<T> ReadJsonOrThrowAsync<T>(HttpResponseMessage res, CancellationToken ct)
         {
             // The status is checked first so an error envelope is never deserialized as T.
             await EnsureSuccessAsync(res, ct);
@@ -207,7 +207,7 @@ namespace SmartScheduler.Core.Ssp
             return parsed;
         }
 
-        private static async Task EnsureSuccessAsync(HttpResponseMessage res, CancellationToken ct)
+        internal static async Task EnsureSuccessAsync(HttpResponseMessage res, CancellationToken ct)
         {
             if (res.IsSuccessStatusCode) return;
 

@@ -111,7 +111,8 @@ namespace SmartScheduler.Core.Ssp
                 // The factory hands back a fresh client carrying this run's
                 // token, so concurrent uploads never share a bearer.
                 var tus = _clients.CreateTus(cred.SspBaseUrl, token);
-                var result = await tus.UploadAsync(filePath, parentFolderId: parentFolderId, bytesSent: bytesSent, ct: ct);
+                var result = await tus.UploadAsync(filePath, parentFolderId: parentFolderId, bytesSent: bytesSent, ct: ct,
+                    remoteFileName: remoteFileName, duplicateStrategy: duplicateStrategy);
 
                 // LastUsedAt is written before the result is checked, so a failed attempt still
                 // counts as use. A cancelled save throws into the outer catch blocks.
@@ -183,8 +184,8 @@ namespace SmartScheduler.Core.Ssp
                         return new SspUploadResult(
                             Success:         false,
                             FileEntryId:     fin.FileEntryId,
-                            FileName:        fin.FileName,
-                            BytesSent:       stored.Value,
+                            FileEntryHash:   fin.Hash,
+                            FileSizeBytes:   stored.Value,
                             ErrorMessage:    $"Upload verification failed: SSP stored {stored.Value:N0} bytes but the local file " +
                                              $"is {local:N0} bytes. The uploaded file is likely incomplete — local copy kept. " +
                                              $"This usually means the SSP server hit a size, quota, or disk limit.");
@@ -207,8 +208,9 @@ namespace SmartScheduler.Core.Ssp
                 return new SspUploadResult(
                     Success: true,
                     FileEntryId: fin.FileEntryId,
-                    FileName: fin.FileName,
-                    BytesSent: result.BytesSent);
+                    FileEntryHash: fin.Hash,
+                    FileSizeBytes: result.BytesSent,
+                    ErrorMessage: null);
             }
             catch (SspApiException ex)
             {
@@ -276,8 +278,9 @@ namespace SmartScheduler.Core.Ssp
             return new SspUploadResult(
                 Success:      true,
                 FileEntryId:  result.FileEntryId,
-                FileName:     result.FileName,
-                BytesSent:    result.FileSize ?? result.BytesSent);
+                FileEntryHash: result.Hash,
+                FileSizeBytes: result.FileSize ?? result.BytesSent,
+                ErrorMessage: null);
         }
     }
 }
