@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using SmartScheduler.Core.Backup;
 using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Data.Entities;
+using SmartScheduler.Core.Data.Enums;
 using SmartScheduler.Core.Time;
 
 namespace SmartScheduler.Core.Portability;
