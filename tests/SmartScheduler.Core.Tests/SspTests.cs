@@ -5,6 +5,7 @@ using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Data.Entities;
 using SmartScheduler.Core.Data.Enums;
 using SmartScheduler.Core.Execution;
+using SmartScheduler.Core.Notifications;
 using SmartScheduler.Core.Ssp;
 using SmartScheduler.Core.Time;
 using Stubs.Ssp;
@@ -160,7 +161,7 @@ public class SspTests
 
 /// <summary>
 /// The SSP stand-in with one user, and a scheduler database whose services are registered as
-/// Data/DependencyInjection.cs registers the SSP ones; all resolved from one scope.
+/// Data/DependencyInjection.cs registers the SSP and notification ones; all resolved from one scope.
 /// </summary>
 internal sealed class SspEnv : IAsyncDisposable
 {
@@ -176,6 +177,8 @@ internal sealed class SspEnv : IAsyncDisposable
         services.AddScoped<SspUploadService>();
         services.AddScoped<BackupRetryService>();
         services.AddSingleton<UploadProgressTracker>();
+        services.AddScoped<SmtpSettingsService>();
+        services.AddScoped<SspHealthAlertService>();
     });
     private IServiceScope _scope = null!;
 
@@ -183,10 +186,12 @@ internal sealed class SspEnv : IAsyncDisposable
     public SchedulerDbContext Db => Get<SchedulerDbContext>();
     public string Folder => _testDb.Folder;
 
-    public static async Task<SspEnv> StartAsync(bool s3Backend = false, TimeSpan chunkDelay = default)
+    public static async Task<SspEnv> StartAsync(bool s3Backend = false, TimeSpan chunkDelay = default,
+        Action<SspStandInOptions>? portal = null)
     {
         var options = new SspStandInOptions { S3Backend = s3Backend, ChunkDelay = chunkDelay };
         options.Users[Email] = Password;
+        portal?.Invoke(options);
         var env = new SspEnv { Portal = await SspStandIn.StartAsync(options) };
         await env._testDb.InstalledAsync();
         env._scope = env._testDb.Services.CreateScope();
