@@ -1,0 +1,252 @@
+using Microsoft.EntityFrameworkCore;
+using Quartz;
+using Quartz.Impl.Matchers;
+using SmartScheduler.Core.Backup;
+using SmartScheduler.Core.Data;
+using SmartScheduler.Core.Data.Entities;
+using SmartScheduler.Core.Data.Enums;
+using SmartScheduler.Core.Execution;
+using SmartScheduler.Core.Scheduling;
+using SmartScheduler.Core.Time;
+
+namespace SmartScheduler.Core.Tests;
+
+/// <summary>Schedules run by the scheduler on time, through Quartz and ScheduledBackupJob.</summary>
+public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
+{
+    private readonly SqlServerStandInFixture _sql;
+    public ScheduledRunTests(SqlServerStandInFixture sql) => _sql = sql;
+
+    /// <summary>The local minute the cron fires at: 10 to 70 seconds from now.</summary>
+    internal static TimeOnly NextFireMinute() => TimeOnly.FromDateTime(DateTime.Now.AddSeconds(70));
+
+    [Fact]
+    public async Task Fixed_time_schedule_fires_on_time_and_leaves_backup_zip_upload_and_success_row()
+    {
+        await using var env = await CoreHost.StartAsync(_sql);
+        var schedule = await env.AddScheduleAsync("Nightly", s =>
+        {
+            s.FixedTime = NextFireMinute();
+            (s.CompressionType, s.UploadToSsp, s.SspCredentialId) = (CompressionType.Zip, true, env.CredentialId);
+        });
+        await env.Get<SchedulerHost>().SyncSchedulesAsync(default);
+
+        var run = await env.FinishedRunAsync(schedule.JobId, TimeSpan.FromSeconds(100));
+
+        Assert.Equal(ExecutionStatus.Success, run.Status);
+        Assert.True(File.Exists(run.BackupFilePath) && new FileInfo(run.BackupFilePath!).Length == run.BackupFileSizeBytes);
+        Assert.True(File.Exists(run.ZipFilePath));
+        var uploaded = Assert.Single(env.Portal.Files);
+        Assert.Equal(("Sales.zip", UploadStatus.Success, uploaded.Hash), (uploaded.Name, run.UploadStatus, run.SspFileId));
+        Assert.Equal(File.ReadAllBytes(run.ZipFilePath!), File.ReadAllBytes(uploaded.Path));
+        Assert.Equal(JobStatus.Idle, (await env.ReloadAsync(schedule.JobId)).LastStatus);
+        Assert.Equal(0, env.Mail.ReceivedEmailCount);
+    }
+
+    [Fact]
+    public async Task A_firing_on_a_day_that_is_not_ticked_is_skipped()
+    {
+        await using var env = await CoreHost.StartAsync(_sql);
+        var notToday = BackupPathBuilder.DayFlag(MalaysiaTime.Now.AddDays(1).DayOfWeek);
+        var schedule = await env.AddScheduleAsync("Tomorrow only", s => s.DaysOfWeek = notToday);
+        var scheduler = await env.Get<ISchedulerFactory>().GetScheduler();
+        await env.Get<SchedulerHost>().SyncSchedulesAsync(default);
+
+        await scheduler.TriggerJob(new JobKey($"job-{schedule.JobId}", "smartscheduler"));
+        await Task.Delay(3000);
+
+        Assert.Empty(await env.LogsAsync(schedule.JobId));
+        Assert.Null((await env.ReloadAsync(schedule.JobId)).LastStatus);
+    }
+
+    [Fact]
+    public async Task Failing_backup_records_the_error_marks_the_schedule_failed_and_mails_one_alert()
+    {
+        await using var env = await CoreHost.StartAsync(_sql);
+        var schedule = await env.AddScheduleAsync("Gone", s => s.DatabaseName = "NoSuchDb");
+
+        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId));
+
+        var run = Assert.Single(await env.LogsAsync(schedule.JobId));
+        Assert.Equal((false, ExecutionStatus.Failed, run.LogId), (result.Success, run.Status, result.LogId!.Value));
+        Assert.Contains("Database 'NoSuchDb' does not exist", run.ErrorMessage);
+        Assert.False(File.Exists(run.BackupFilePath));
+        var after = await env.ReloadAsync(schedule.JobId);
+        Assert.Equal((JobStatus.Failed, run.ErrorMessage), (after.LastStatus, after.LastErrorMessage));
+        var mail = Assert.Single(env.Mail.ReceivedEmail);
+        Assert.Contains("Gone", mail.Subject);
+        Assert.Contains("NoSuchDb", mail.MessageParts[0].BodyData);
+    }
+
+    [Fact]
+    public async Task Upload_folder_schedule_uploads_the_matching_files_and_deletes_them_when_asked()
+    {
+        await using var env = await CoreHost.StartAsync(_sql, startHost: false);
+        var source = Directory.CreateDirectory(Path.Combine(env.Folder, "outbox")).FullName;
+        File.WriteAllText(Path.Combine(source, "a.csv"), "one");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(source, "Evening")).FullName, "b.csv"), "two");
+        File.WriteAllText(Path.Combine(source, "skip.txt"), "three");
+        var schedule = await env.AddScheduleAsync("Outbox", s =>
+        {
+            (s.JobKind, s.SourceFolderPath, s.FilePattern, s.DeleteAfterUpload) = (JobKind.UploadFolder, source, "*.csv", true);
+            (s.UploadToSsp, s.SspCredentialId) = (true, env.CredentialId);
+        });
+
+        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(["a.csv", "b.csv"], env.Portal.Files.Select(f => f.Name).Order());
+        Assert.Equal(["skip.txt"], Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.Equal(UploadStatus.Success, Assert.Single(await env.LogsAsync(schedule.JobId)).UploadStatus);
+    }
+}
+
+/// <summary>Pause all holds the triggers (their own class, so its wait runs beside the other tests).</summary>
+public sealed class PauseResumeTests : IClassFixture<SqlServerStandInFixture>
+{
+    private readonly SqlServerStandInFixture _sql;
+    public PauseResumeTests(SqlServerStandInFixture sql) => _sql = sql;
+
+    [Fact]
+    public async Task Pause_holds_every_trigger_resume_releases_them_and_a_slot_missed_while_paused_is_skipped()
+    {
+        await using var env = await CoreHost.StartAsync(_sql);
+        var interval = await env.AddScheduleAsync("Every 6 hours", s => (s.ScheduleType, s.FixedTime, s.IntervalHours) = (ScheduleType.EveryNHours, null, 6m));
+        var fixedTime = await env.AddScheduleAsync("Soon", s => s.FixedTime = ScheduledRunTests.NextFireMinute());
+        var host = env.Get<SchedulerHost>();
+        var scheduler = await env.Get<ISchedulerFactory>().GetScheduler();
+        await host.SyncSchedulesAsync(default);
+        var keys = await scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals("smartscheduler"));
+        var intervalTrigger = (ISimpleTrigger)(await scheduler.GetTrigger(new TriggerKey($"trigger-{interval.JobId}", "smartscheduler")))!;
+        Assert.Equal(TimeSpan.FromHours(6), intervalTrigger.RepeatInterval);
+
+        await host.PauseAllAsync();
+        Assert.All(keys, k => Assert.Equal(TriggerState.Paused, scheduler.GetTriggerState(k).Result));
+        var due = (await scheduler.GetTrigger(new TriggerKey($"trigger-{fixedTime.JobId}", "smartscheduler")))!.GetNextFireTimeUtc()!.Value;
+        while (DateTimeOffset.UtcNow < due.AddSeconds(2)) await Task.Delay(500);
+        await host.ResumeAllAsync();
+        await Task.Delay(2000);
+
+        Assert.All(keys, k => Assert.Equal(TriggerState.Normal, scheduler.GetTriggerState(k).Result));
+        Assert.Empty(await env.LogsAsync(fixedTime.JobId));
+        var next = (await scheduler.GetTrigger(new TriggerKey($"trigger-{fixedTime.JobId}", "smartscheduler")))!.GetNextFireTimeUtc();
+        Assert.True(next > due.AddHours(23));
+    }
+}
+
+/// <summary>Run now: one schedule, or several through the queue behind the concurrency limit.</summary>
+public sealed class RunNowTests : IClassFixture<SqlServerStandInFixture>
+{
+    private readonly SqlServerStandInFixture _sql;
+    public RunNowTests(SqlServerStandInFixture sql) => _sql = sql;
+
+    private sealed class States : IProgress<JobQueueState>
+    {
+        public List<JobQueueState> Seen { get; } = new();
+        public void Report(JobQueueState value) { lock (Seen) Seen.Add(value); }
+    }
+
+    [Fact]
+    public async Task Run_now_backs_up_one_schedule_and_reports_it_running()
+    {
+        await using var env = await CoreHost.StartAsync(_sql, startHost: false);
+        var schedule = await env.AddScheduleAsync("Manual");
+        var states = new States();
+
+        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId, progress: states));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal([JobQueueState.Running], states.Seen);
+        Assert.Equal(new FileInfo(result.BackupFilePath!).Length, result.BackupSizeBytes);
+        Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(schedule.JobId)).Status);
+    }
+
+    [Fact]
+    public async Task Queue_waits_for_a_free_slot_runs_each_schedule_and_stop_drops_the_waiting_ones()
+    {
+        await using var env = await CoreHost.StartAsync(_sql, startHost: false);
+        var first = await env.AddScheduleAsync("First");
+        var second = await env.AddScheduleAsync("Second", s => s.BackupFileBaseName = "Second");
+        var third = await env.AddScheduleAsync("Third", s => s.BackupFileBaseName = "Third");
+        var concurrency = env.Get<JobConcurrencyCoordinator>();
+        var queue = env.Get<ManualRunQueue>();
+        await concurrency.SaveAsync(true, 1);
+
+        var busy = await concurrency.AcquireAsync(0);
+        queue.Enqueue([new ManualRunRequest(first.JobId, first.Name), new ManualRunRequest(second.JobId, second.Name)]);
+        await WaitUntilAsync(() => concurrency.Snapshot.WaitingJobs == 1);
+        Assert.Empty(await env.LogsAsync(first.JobId));
+        busy.Dispose();
+        await queue.Completion;
+
+        Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(first.JobId)).Status);
+        Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(second.JobId)).Status);
+
+        busy = await concurrency.AcquireAsync(0);
+        queue.Enqueue([new ManualRunRequest(third.JobId, third.Name)]);
+        await WaitUntilAsync(() => concurrency.Snapshot.WaitingJobs == 1);
+        queue.Stop();
+        await queue.Completion;
+        busy.Dispose();
+
+        Assert.True(queue.Snapshot.WasStopped);
+        Assert.Empty(await env.LogsAsync(third.JobId));
+        Assert.Equal(0, concurrency.Snapshot.ActiveJobs);
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+}
+
+/// <summary>Settings → simultaneous jobs and history retention, and the background cleanup.</summary>
+public sealed class ExecutionSettingsTests : IClassFixture<SqlServerStandInFixture>
+{
+    private readonly SqlServerStandInFixture _sql;
+    public ExecutionSettingsTests(SqlServerStandInFixture sql) => _sql = sql;
+
+    [Fact]
+    public async Task Simultaneous_jobs_limit_is_saved_from_1_to_5_and_6_is_refused()
+    {
+        await using var env = await CoreHost.StartAsync(_sql, startHost: false);
+        var concurrency = env.Get<JobConcurrencyCoordinator>();
+
+        await concurrency.SaveAsync(true, 5);
+        var refused = await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => concurrency.SaveAsync(true, 6));
+
+        Assert.StartsWith("Maximum simultaneous jobs must be between 1 and 5.", refused.Message);
+        Assert.Equal((true, 5), (concurrency.Snapshot.IsLimitEnabled, concurrency.Snapshot.MaxConcurrentJobs));
+        var reread = new JobConcurrencyCoordinator(env.Get<Microsoft.Extensions.DependencyInjection.IServiceScopeFactory>(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<JobConcurrencyCoordinator>.Instance);
+        Assert.Equal(5, (await reread.LoadAsync()).MaxConcurrentJobs);
+    }
+
+    [Fact]
+    public async Task Background_cleanup_deletes_history_older_than_the_kept_days_but_not_running_rows()
+    {
+        await using var env = await CoreHost.StartAsync(_sql, startHost: false);
+        var old = MalaysiaTime.Now.AddDays(-40);
+        await env.InScopeAsync<SchedulerDbContext>(async db =>
+        {
+            db.ExecutionLogs.AddRange(
+                new ExecutionLog { DatabaseName = "old", StartedAt = old, Status = ExecutionStatus.Success },
+                new ExecutionLog { DatabaseName = "old running", StartedAt = old, Status = ExecutionStatus.Running },
+                new ExecutionLog { DatabaseName = "recent", StartedAt = MalaysiaTime.Now.AddDays(-2), Status = ExecutionStatus.Failed });
+            await db.SaveChangesAsync();
+        });
+        Assert.Equal(0, await env.InScopeAsync<LogRetentionService, int>(r => r.RunCleanupNowAsync()));
+        await env.InScopeAsync<LogRetentionService>(r => r.SaveRetentionDaysAsync(30));
+
+        await env.Host.StartAsync();
+        string?[] left = [];
+        for (var i = 0; i < 40 && left.Length != 2; i++)
+        {
+            await Task.Delay(500);
+            left = await env.InScopeAsync<SchedulerDbContext, string?[]>(db => db.ExecutionLogs.Select(l => l.DatabaseName).ToArrayAsync());
+        }
+
+        Assert.Equal(["old running", "recent"], left.Order());
+    }
+}
