@@ -21,6 +21,7 @@ namespace SmartScheduler.Core.Tests;
 internal sealed class CoreHost : IAsyncDisposable
 {
     public const string AlertRecipient = "ops@example.test";
+    public const string SmtpPassword = "smtp-secret-pw";
 
     // Quartz keeps the logger factory of the last host built in a static; one factory that is never
     // disposed keeps the hosts of parallel tests from handing each other a disposed one.
@@ -50,7 +51,7 @@ internal sealed class CoreHost : IAsyncDisposable
             s.ConnectAsync(new ConnectSspRequest("Portal", env.Portal.BaseUrl, "operator@example.test", "secret")));
         env.CredentialId = connected.CredentialId!.Value;
         await env.InScopeAsync<SmtpSettingsService>(s => s.SaveAsync(new SmtpSettings(
-            "127.0.0.1", env.Mail.Configuration.Port, "alerts", "pw", "alerts@example.test", "SmartScheduler Alert",
+            "127.0.0.1", env.Mail.Configuration.Port, "alerts", SmtpPassword, "alerts@example.test", "SmartScheduler Alert",
             "", "", AlertRecipient, UseSecure: false, IsEnabled: true, UseCustomSmtp: true)));
         if (startHost) await env.Host.StartAsync();
         return env;
