@@ -128,6 +128,20 @@ public partial class SettingsView : UserControl
         _ = vm.SetCredentialExpiryDailyAsync(cred.CredentialId, cred.NotifyExpiryDaily, name);
     }
 
+    /// <summary>
+    /// The hidden admin SMTP dialog: a triple-click on the version text opens it with the saved
+    /// profile loaded; after a save the e-mail card re-reads the settings.
+    /// </summary>
+    private async void VersionText_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (e.ClickCount != 3) return;
+        var vm = App.Services.GetRequiredService<SmtpSettingsViewModel>();
+        try { await vm.LoadAsync(); } catch { /* the dialog shows the built-in defaults */ }
+        var dialog = new SmtpSettingsDialog(vm) { Owner = Window.GetWindow(this) };
+        if (dialog.ShowDialog() == true && DataContext is SettingsViewModel settingsVm)
+            await settingsVm.RefreshSmtpDisplayAsync();
+    }
+
     private void OpenAddDialog()
     {
         var window = new AddSspCredentialDialog(App.Services.GetRequiredService<AddSspCredentialViewModel>());
