@@ -16,6 +16,9 @@ public class TrayService : IDisposable
     private System.Windows.Controls.MenuItem? _pauseItem;
     private System.Windows.Controls.MenuItem? _resumeItem;
 
+    /// <summary>True once the tray icon is up; while false, closing the main window ends the app.</summary>
+    public bool IsAvailable { get; private set; }
+
     public TrayService(IServiceProvider services, ILogger<TrayService> logger)
     {
         _services = services;
@@ -76,6 +79,7 @@ public class TrayService : IDisposable
                 // paused.
                 UpdatePauseMenuState(host.IsPaused);
             }
+            IsAvailable = true;
             _logger.LogInformation("Tray icon initialised.");
 
             // Start-up nudge: a Windows toast can't be hidden in the system-tray

@@ -133,7 +133,7 @@ public partial class CopyScheduleViewModel : ObservableObject
                 ScheduleCloner.FolderMentionsDatabase(_source.BackupPath, _source.DatabaseName);
             // "<new database>" is a display placeholder only and is never saved.
             FolderExample = FolderMentionsSourceDatabase
-                ? $"{_source.BackupPath}  →  {ScheduleCloner.DeriveBackupPath(_source.BackupPath, _source.DatabaseName, "<new database>", replace: true)}"
+                ? $"{_source.BackupPath}  →  {ScheduleCloner.DeriveBackupPath(_source.BackupPath, _source.DatabaseName, "<new database>", replaceDatabaseName: true)}"
                 : "";
 
             var connections = scope.GetRequiredService<SqlServerConnectionService>();
@@ -463,6 +463,14 @@ public partial class CopyScheduleViewModel : ObservableObject
 
         return string.Join("  ·  ", parts);
     }
+
+    private static readonly DaysOfWeekFlags[] SingleDays =
+        [DaysOfWeekFlags.Mon, DaysOfWeekFlags.Tue, DaysOfWeekFlags.Wed, DaysOfWeekFlags.Thu,
+         DaysOfWeekFlags.Fri, DaysOfWeekFlags.Sat, DaysOfWeekFlags.Sun];
+
+    /// <summary>The days set in the mask, Monday first, e.g. "Mon, Wed"; "" when none is set.</summary>
+    private static string DayNames(DaysOfWeekFlags days) =>
+        string.Join(", ", SingleDays.Where(d => (days & d) != 0));
 
     private static string DescribeTiming(Schedule s)
     {

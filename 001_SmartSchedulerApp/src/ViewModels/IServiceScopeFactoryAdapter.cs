@@ -17,5 +17,5 @@ public interface IScope : IDisposable
     /// <summary>
     /// Resolves T within this scope.
     /// </summary>
-    T GetRequiredService<T>();
+    T GetRequiredService<T>() where T : notnull;
 }

@@ -295,7 +295,7 @@ public partial class MigrationWizardViewModel : ObservableObject
 
             var svc = scope.GetRequiredService<MigrationService>();
             var connectionString = _scannedConnectionString ?? BuildSourceConnectionString();
-            Report = await svc.MigrateAsync(connectionString, progress, connectionId: connectionId);
+            Report = await svc.MigrateAsync(connectionString, progress, sqlConnectionId: connectionId);
             CurrentStep = 3;
 
             if (Report.Success)

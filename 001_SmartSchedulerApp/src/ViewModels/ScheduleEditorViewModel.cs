@@ -247,7 +247,7 @@ public partial class ScheduleEditorViewModel : ObservableObject
             {
                 // its connection was removed since it was saved — keep it selectable
                 // rather than silently re-pointing the schedule at another server
-                match = new SqlServerChoice(s.SqlConnectionId, "", $"SQL Server #{s.SqlConnectionId} (removed)");
+                match = new SqlServerChoice(s.SqlConnectionId, "", $"SQL Server #{s.SqlConnectionId} (removed)", IsDefault: false);
                 SqlServerChoices.Add(match);
             }
             // Skips the reload when the saved server is already selected. Otherwise it selects the
@@ -441,7 +441,7 @@ public partial class ScheduleEditorViewModel : ObservableObject
                 string.IsNullOrWhiteSpace(defaultName) ? "(default)" : $"{defaultName}  (default)",
                 IsDefault: true));
             foreach (var c in await sqlSvc.ListAsync())
-                SqlServerChoices.Add(new SqlServerChoice(c.ConnectionId, c.ServerName, c.ServerName));
+                SqlServerChoices.Add(new SqlServerChoice(c.ConnectionId, c.ServerName, c.ServerName, IsDefault: false));
         }
         catch (Exception ex)
         {
