@@ -244,7 +244,7 @@ public partial class HistoryViewModel : ObservableObject
                 FileName = $"SmartScheduler-History-{MalaysiaTime.Now:yyyyMMdd-HHmm}" + (pdf ? ".pdf" : ".xlsx"),
                 Filter = pdf ? "PDF document (*.pdf)|*.pdf" : "Excel workbook (*.xlsx)|*.xlsx",
             };
-            if (save.ShowDialog(owner) != true) return;
+            if ((owner is null ? save.ShowDialog() : save.ShowDialog(owner)) != true) return;
 
             var logs = await QueryForExport(db, selection).ToListAsync();
             await _exporter.ExportAsync(save.FileName, logs,
