@@ -3,7 +3,7 @@ namespace SmartScheduler.App.ViewModels;
 /// <summary>
 /// Representa una opción explícita para el campo Compress Database.
 /// </summary>
-public sealed record SqlCompressionChoice(string Display, string Value, bool IsEnabled)
+public sealed record SqlCompressionChoice(string Display, string? Value, bool IsEnabled)
 {
     /// <summary>
     /// Record ToString would print every member, so untemplated lists show Display instead.
