@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Quartz;
 using Quartz.Impl.Matchers;
 using SmartScheduler.Core.Backup;
@@ -208,6 +209,15 @@ public sealed class ExecutionSettingsTests : IClassFixture<SqlServerStandInFixtu
     public ExecutionSettingsTests(SqlServerStandInFixture sql) => _sql = sql;
 
     [Fact]
+    public void Every_service_the_core_registers_resolves()
+    {
+        var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
+        builder.Services.AddSmartSchedulerCore("Data Source=unused.db", _sql.ConnectionString);
+        builder.ConfigureContainer(new DefaultServiceProviderFactory(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true }));
+        builder.Build().Dispose();
+    }
+
+    [Fact]
     public async Task Simultaneous_jobs_limit_is_saved_from_1_to_5_and_6_is_refused()
     {
         await using var env = await CoreHost.StartAsync(_sql, startHost: false);
@@ -218,7 +228,7 @@ public sealed class ExecutionSettingsTests : IClassFixture<SqlServerStandInFixtu
 
         Assert.StartsWith("Maximum simultaneous jobs must be between 1 and 5.", refused.Message);
         Assert.Equal((true, 5), (concurrency.Snapshot.IsLimitEnabled, concurrency.Snapshot.MaxConcurrentJobs));
-        var reread = new JobConcurrencyCoordinator(env.Get<Microsoft.Extensions.DependencyInjection.IServiceScopeFactory>(),
+        var reread = new JobConcurrencyCoordinator(env.Get<IServiceScopeFactory>(),
             Microsoft.Extensions.Logging.Abstractions.NullLogger<JobConcurrencyCoordinator>.Instance);
         Assert.Equal(5, (await reread.LoadAsync()).MaxConcurrentJobs);
     }
