@@ -78,14 +78,14 @@ public class DataLayerTests
     [InlineData(CompressionType.None, typeof(NoopCompressor))]
     public void Compressor_factory_picks_the_compressor_for_each_type(CompressionType type, Type expected)
     {
-        using var t = new TestDb(s => s.AddSingleton<NoopCompressor>().AddSingleton<BuiltInZipCompressor>().AddSingleton<CompressorFactory>());
+        using var t = new TestDb();
         Assert.IsType(expected, t.Services.GetRequiredService<CompressorFactory>().Create(type));
     }
 
     [Fact]
     public async Task Operator_preferences_are_saved_and_read_back()
     {
-        using var t = new TestDb(s => s.AddSingleton<UiPreferences>());
+        using var t = new TestDb();
         await t.InstalledAsync();
         var prefs = t.Services.GetRequiredService<UiPreferences>();
         await prefs.SetThemeKeyAsync("Dark");

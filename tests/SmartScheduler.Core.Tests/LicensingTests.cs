@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
+using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Licensing;
 
 namespace SmartScheduler.Core.Tests;
@@ -11,19 +12,15 @@ public sealed class LicensingTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    /// <summary>The licensing registrations of DependencyInjection.cs, searching only the test folder.</summary>
+    /// <summary>The Core's services as AddSmartSchedulerCore registers them, searching only the test folder.</summary>
     private ServiceProvider BuildServices(TimeSpan? reCheckInterval = null)
     {
-        var services = new ServiceCollection();
-        services.AddLogging();
+        var services = new ServiceCollection().AddLogging().AddSmartSchedulerCore("Data Source=unused.db", "");
         services.Configure<LicenseOptions>(o =>
         {
             o.SearchDirectories = [_folder];
             if (reCheckInterval is { } interval) o.ReCheckInterval = interval;
         });
-        services.AddSingleton<FileExistenceLicenseService>();
-        services.AddSingleton<ILicenseService, SmartActivationLicenseService>();
-        services.AddSingleton<LicenseMonitorHost>();
         return services.BuildServiceProvider();
     }
 

@@ -13,7 +13,7 @@ namespace SmartScheduler.Core.Tests;
 /// <summary>Import from the old version, reading its master.dbo.ScheduleTime / ScheduleLog on the SQL Server stand-in.</summary>
 public sealed class MigrationTests : IDisposable
 {
-    private readonly TestDb _t = new(s => s.AddScoped<MigrationService>());
+    private readonly TestDb _t = new();
     private readonly string _legacy;
     private readonly TdsStandIn _server;
 

@@ -13,33 +13,14 @@ namespace SmartScheduler.Core.Tests;
 
 public class SqlServerTests
 {
-    /// <summary>The registrations of DependencyInjection.AddSmartSchedulerCore this area uses.</summary>
-    internal static ServiceProvider BuildServices(string backupConnectionString)
-    {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        var dbPath = Path.Combine(Path.GetTempPath(), "sqltests-" + Guid.NewGuid().ToString("N") + ".db");
-        services.AddDbContext<SchedulerDbContext>(o => o.UseSqlite("Data Source=" + dbPath),
-            ServiceLifetime.Scoped, ServiceLifetime.Scoped);
-        services.Configure<BackupOptions>(o => o.SqlConnectionString = backupConnectionString);
-        services.AddSingleton<BackupRunner>();
-        services.AddSingleton<SqlServerHelper>();
-        services.AddScoped<SqlServerConnectionService>();
-        services.AddScoped<DatabaseInstaller>();
-        var provider = services.BuildServiceProvider();
-        using var scope = provider.CreateScope();
-        scope.ServiceProvider.GetRequiredService<DatabaseInstaller>().InstallAsync().GetAwaiter().GetResult();
-        return provider;
-    }
-
     [Theory]
     [InlineData("Server=127.0.0.1,14330;User ID=backup;Password=x;", "127.0.0.1,14330", "login backup")]
     [InlineData(@"Server=.\Smart;Trusted_Connection=True;", @".\Smart", "Windows login")]
     public void Settings_shows_the_default_server_and_login_from_the_backup_connection_string(
         string connectionString, string server, string login)
     {
-        using var provider = BuildServices(connectionString);
-        using var scope = provider.CreateScope();
+        using var t = new TestDb(connectionString);
+        using var scope = t.Services.CreateScope();
         var svc = scope.ServiceProvider.GetRequiredService<SqlServerConnectionService>();
         Assert.Equal(server, svc.DefaultServerName);
         Assert.Equal(login, svc.DefaultLoginText);
@@ -127,7 +108,8 @@ public sealed class SqlServerStandInTests : IClassFixture<SqlServerStandInFixtur
     private const string Database = SqlServerStandInFixture.Database;
 
     private readonly SqlServerStandInFixture _sql;
-    private readonly string _folder = Directory.CreateTempSubdirectory("sqlbackup-").FullName;
+    private readonly TestDb _db;
+    private readonly string _folder;
     private readonly ServiceProvider _services;
     private readonly IServiceScope _scope;
 
@@ -135,7 +117,10 @@ public sealed class SqlServerStandInTests : IClassFixture<SqlServerStandInFixtur
     {
         _sql = sql;
         // The default server is not the stand-in, so the stand-in can be saved under Other SQL Servers.
-        _services = SqlServerTests.BuildServices(sql.ConnectionString.Replace(sql.Name, @".\Smart"));
+        _db = new TestDb(sql.ConnectionString.Replace(sql.Name, @".\Smart"));
+        _services = _db.Services;
+        _folder = Directory.CreateDirectory(Path.Combine(_db.Folder, "bak")).FullName;
+        _db.InstalledAsync().GetAwaiter().GetResult();
         _scope = _services.CreateScope();
     }
 
@@ -146,8 +131,7 @@ public sealed class SqlServerStandInTests : IClassFixture<SqlServerStandInFixtur
     public void Dispose()
     {
         _scope.Dispose();
-        _services.Dispose();
-        Directory.Delete(_folder, recursive: true);
+        _db.Dispose();
     }
 
     private Task<BackupResult> BackUpAsync(string database, bool useChecksum = false, IProgress<int>? progress = null) =>

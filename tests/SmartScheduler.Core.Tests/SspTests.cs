@@ -160,26 +160,15 @@ public class SspTests
 }
 
 /// <summary>
-/// The SSP stand-in with one user, and a scheduler database whose services are registered as
-/// Data/DependencyInjection.cs registers the SSP and notification ones; all resolved from one scope.
+/// The SSP stand-in with one user, and a scheduler database with the Core's services; all resolved
+/// from one scope.
 /// </summary>
 internal sealed class SspEnv : IAsyncDisposable
 {
     public const string Email = "operator@example.test";
     private const string Password = "secret";
 
-    private readonly TestDb _testDb = new(services =>
-    {
-        services.AddHttpClient("Ssp", http => http.Timeout = TimeSpan.FromMinutes(30));
-        services.AddHttpClient("SspR2", http => http.Timeout = TimeSpan.FromMinutes(30));
-        services.AddSingleton<ISspApiClientFactory, SspApiClientFactory>();
-        services.AddScoped<SspCredentialService>();
-        services.AddScoped<SspUploadService>();
-        services.AddScoped<BackupRetryService>();
-        services.AddSingleton<UploadProgressTracker>();
-        services.AddScoped<SmtpSettingsService>();
-        services.AddScoped<SspHealthAlertService>();
-    });
+    private readonly TestDb _testDb = new();
     private IServiceScope _scope = null!;
 
     public SspStandIn Portal { get; private set; } = null!;

@@ -6,21 +6,21 @@ using SmartScheduler.Core.Data.Enums;
 
 namespace SmartScheduler.Core.Tests;
 
-/// <summary>A scratch folder with a SQLite scheduler database in it, deleted on dispose.</summary>
+/// <summary>
+/// A scratch folder with a SQLite scheduler database in it, deleted on dispose, and the Core's
+/// services registered as the App registers them (AddSmartSchedulerCore); hosted services are not started.
+/// </summary>
 public sealed class TestDb : IDisposable
 {
     public string Folder { get; } = Directory.CreateTempSubdirectory("ss-test-").FullName;
     public string ConnectionString => $"Data Source={Path.Combine(Folder, "scheduler.db")};Pooling=False";
     public ServiceProvider Services { get; }
 
-    public TestDb(Action<IServiceCollection>? configure = null)
+    public TestDb(string backupConnectionString = @"Server=.\Smart;Trusted_Connection=True;")
     {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddDbContext<SchedulerDbContext>(o => o.UseSqlite(ConnectionString));
-        services.AddScoped<DatabaseInstaller>();
-        configure?.Invoke(services);
-        Services = services.BuildServiceProvider();
+        Services = new ServiceCollection().AddLogging()
+            .AddSmartSchedulerCore(ConnectionString, backupConnectionString)
+            .BuildServiceProvider();
     }
 
     public async Task<SchedulerDbContext> InstalledAsync()

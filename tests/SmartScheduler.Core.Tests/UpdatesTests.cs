@@ -16,7 +16,7 @@ public class UpdatesTests
         Assert.Equal(updater, missing.FileName);
 
         await File.WriteAllTextAsync(updater, $"#!/bin/sh\ntouch '{marker}'\n");
-        File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         try
         {
             await updates.LaunchUpdaterAsync(default);
