@@ -67,7 +67,7 @@ public partial class App : Application
             Core.Licensing.LicenseAgentGuard.Adopt();
         }
         // Covers Windows sign-out / shutdown.
-        SessionEnding += (_, _) => IsRealShutdownRequested = true;
+        SessionEnding += (_, _) => RequestExternalShutdown();
 
         // Resolve assemblies that the default resolver misses from the app folder.
         AssemblyLoadContext.Default.Resolving += (ctx, name) =>
