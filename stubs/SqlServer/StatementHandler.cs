@@ -231,14 +231,14 @@ internal sealed class StatementHandler(StandInOptions options)
         return result;
     }
 
-    private StatementResult HeaderOnly(string? device)
+    /// <summary>The backup sets of a file, or the error SQL Server gives for a missing or foreign file.</summary>
+    private StatementResult? ReadSets(string path, ServerMessage terminating, out List<BackupSet> sets)
     {
-        var path = Resolve(device);
-        var terminating = new ServerMessage(3013, 16, "RESTORE HEADERONLY is terminating abnormally.");
-        List<BackupSet> sets;
+        sets = [];
         try
         {
             sets = BackupFile.ReadSets(path);
+            return null;
         }
         catch (InvalidDataException)
         {
@@ -248,6 +248,13 @@ internal sealed class StatementHandler(StandInOptions options)
         {
             return StatementResult.Error(CannotOpen(path, ex), terminating);
         }
+    }
+
+    private StatementResult HeaderOnly(string? device)
+    {
+        var path = Resolve(device);
+        var terminating = new ServerMessage(3013, 16, "RESTORE HEADERONLY is terminating abnormally.");
+        if (ReadSets(path, terminating, out var sets) is { } failed) return failed;
 
         Column[] columns =
         [
@@ -277,19 +284,7 @@ internal sealed class StatementHandler(StandInOptions options)
 
         var path = Resolve(device);
         var terminating = new ServerMessage(3013, 16, "VERIFY DATABASE is terminating abnormally.");
-        List<BackupSet> sets;
-        try
-        {
-            sets = BackupFile.ReadSets(path);
-        }
-        catch (InvalidDataException)
-        {
-            return StatementResult.Error(IncorrectlyFormed(path), terminating);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return StatementResult.Error(CannotOpen(path, ex), terminating);
-        }
+        if (ReadSets(path, terminating, out var sets) is { } failed) return failed;
 
         var set = sets.FirstOrDefault(s => s.Position == file);
         if (set is null)
