@@ -1,12 +1,9 @@
-// Stand-in for Windows DPAPI off Windows: the scope of the key that protects the data.
+// Stand-in for Windows DPAPI off Windows: the scope of the key that protects the data. Only the
+// current user's key is used by the program.
 
 namespace System.Security.Cryptography;
 
 public enum DataProtectionScope
 {
-    /// <summary>The key of the current user (a key file in the user's application-data folder).</summary>
     CurrentUser,
-
-    /// <summary>The key of the machine (a key file in the machine-wide application-data folder).</summary>
-    LocalMachine,
 }

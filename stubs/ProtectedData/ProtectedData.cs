@@ -1,11 +1,9 @@
-// Stand-in for Windows DPAPI off Windows. Data is sealed with AES-GCM under a key derived
-// from a random 256-bit key kept in a key file (created on first use, mode 0600 for the
-// user's key) and from the optional entropy. A blob that this key did not seal, or that was
-// changed, fails with a CryptographicException, as DPAPI does.
+// Stand-in for Windows DPAPI off Windows (the Core references the real package on Windows).
+// Data is sealed with AES-GCM under a random 256-bit key kept in a key file of the current user
+// (created on first use, mode 0600); the optional entropy is bound in as associated data. A blob
+// that this key did not seal, or that was changed, fails with a CryptographicException, as DPAPI does.
 //
 // Blob: "DPSI" | nonce (12) | tag (16) | ciphertext.
-
-using System.Text;
 
 namespace System.Security.Cryptography;
 
@@ -19,94 +17,56 @@ public static class ProtectedData
 
     public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
-        ArgumentNullException.ThrowIfNull(userData);
-
         var blob = new byte[HeaderSize + userData.Length];
         Magic.CopyTo(blob, 0);
         var nonce = blob.AsSpan(4, NonceSize);
-        var tag = blob.AsSpan(4 + NonceSize, TagSize);
         RandomNumberGenerator.Fill(nonce);
 
-        using var aes = new AesGcm(DeriveKey(scope, optionalEntropy), TagSize);
-        aes.Encrypt(nonce, userData, blob.AsSpan(HeaderSize), tag);
+        using var aes = new AesGcm(ReadOrCreateKey(), TagSize);
+        aes.Encrypt(nonce, userData, blob.AsSpan(HeaderSize), blob.AsSpan(4 + NonceSize, TagSize), optionalEntropy);
         return blob;
     }
 
     public static byte[] Unprotect(byte[] encryptedData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
-        ArgumentNullException.ThrowIfNull(encryptedData);
-
         if (encryptedData.Length < HeaderSize || !encryptedData.AsSpan(0, 4).SequenceEqual(Magic))
-            throw new CryptographicException("The data was not protected by this user's or machine's key.");
+            throw new CryptographicException("The data was not protected by this user's key.");
 
         var plain = new byte[encryptedData.Length - HeaderSize];
-        using var aes = new AesGcm(DeriveKey(scope, optionalEntropy), TagSize);
+        using var aes = new AesGcm(ReadOrCreateKey(), TagSize);
         // A wrong key, wrong entropy or changed bytes throw AuthenticationTagMismatchException,
         // a CryptographicException.
         aes.Decrypt(
             encryptedData.AsSpan(4, NonceSize),
             encryptedData.AsSpan(HeaderSize),
             encryptedData.AsSpan(4 + NonceSize, TagSize),
-            plain);
+            plain,
+            optionalEntropy);
         return plain;
     }
 
-    /// <summary>The sealing key: HKDF of the scope's key file, salted with the entropy.</summary>
-    private static byte[] DeriveKey(DataProtectionScope scope, byte[]? entropy) =>
-        HKDF.DeriveKey(
-            HashAlgorithmName.SHA256,
-            ReadOrCreateKey(scope),
-            KeySize,
-            salt: entropy ?? [],
-            info: Encoding.ASCII.GetBytes("dpapi-standin/" + scope));
-
-    private static byte[] ReadOrCreateKey(DataProtectionScope scope)
+    private static byte[] ReadOrCreateKey()
     {
-        var folder = scope == DataProtectionScope.LocalMachine
-            ? Environment.SpecialFolder.CommonApplicationData
-            : Environment.SpecialFolder.ApplicationData;
         var dir = Path.Combine(
-            Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify), "dpapi-standin");
-        var path = Path.Combine(dir, scope == DataProtectionScope.LocalMachine ? "machine.key" : "user.key");
-
-        if (File.Exists(path))
-            return ReadKey(path);
-
-        // The key is written to a temporary file and moved into place, so a process that
-        // loses the race to create it reads the winner's complete key.
-        var userOnly = scope == DataProtectionScope.CurrentUser;
-        if (OperatingSystem.IsWindows())
-            Directory.CreateDirectory(dir);
-        else
-            Directory.CreateDirectory(dir, userOnly
-                ? UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
-                : UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute |
-                  UnixFileMode.GroupRead | UnixFileMode.GroupExecute |
-                  UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
-
-        var temp = Path.Combine(dir, $"{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
-        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows())
-            options.UnixCreateMode = userOnly
-                ? UnixFileMode.UserRead | UnixFileMode.UserWrite
-                : UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead;
-        using (var stream = new FileStream(temp, options))
-            stream.Write(RandomNumberGenerator.GetBytes(KeySize));
-
-        try
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "dpapi-standin");
+        var path = Path.Combine(dir, "user.key");
+        if (!File.Exists(path))
         {
-            File.Move(temp, path, overwrite: false);
-        }
-        catch (IOException) when (File.Exists(path))
-        {
-            File.Delete(temp);
+            // Written to a temporary file and moved into place, so a process that loses the race to
+            // create it reads the winner's complete key.
+            Directory.CreateDirectory(dir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var temp = Path.Combine(dir, $"user.key.{Guid.NewGuid():N}.tmp");
+            using (var stream = new FileStream(temp, new FileStreamOptions
+                   {
+                       Mode = FileMode.CreateNew, Access = FileAccess.Write,
+                       UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+                   }))
+                stream.Write(RandomNumberGenerator.GetBytes(KeySize));
+            try { File.Move(temp, path, overwrite: false); }
+            catch (IOException) when (File.Exists(path)) { File.Delete(temp); }
         }
 
-        return ReadKey(path);
-    }
-
-    private static byte[] ReadKey(string path)
-    {
         var key = File.ReadAllBytes(path);
         if (key.Length != KeySize)
             throw new CryptographicException($"The key file '{path}' is not a {KeySize}-byte key.");

@@ -37,7 +37,7 @@ internal sealed class CoreHost : IAsyncDisposable
     {
         var env = new CoreHost();
         var options = new SspStandInOptions();
-        options.Users["operator@example.test"] = "secret";
+        options.Users[SspEnv.Email] = SspEnv.Password;
         env.Portal = await SspStandIn.StartAsync(options);
 
         var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
@@ -48,7 +48,7 @@ internal sealed class CoreHost : IAsyncDisposable
 
         await env.InScopeAsync<DatabaseInstaller>(i => i.InstallAsync());
         var connected = await env.InScopeAsync<SspCredentialService, ConnectSspResult>(s =>
-            s.ConnectAsync(new ConnectSspRequest("Portal", env.Portal.BaseUrl, "operator@example.test", "secret")));
+            s.ConnectAsync(new ConnectSspRequest("Portal", env.Portal.BaseUrl, SspEnv.Email, SspEnv.Password)));
         env.CredentialId = connected.CredentialId!.Value;
         await env.InScopeAsync<SmtpSettingsService>(s => s.SaveAsync(new SmtpSettings(
             "127.0.0.1", env.Mail.Configuration.Port, "alerts", SmtpPassword, "alerts@example.test", "SmartScheduler Alert",

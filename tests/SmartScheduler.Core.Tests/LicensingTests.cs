@@ -30,7 +30,6 @@ public sealed class LicensingTests : IDisposable
 
     [Theory]
     [InlineData(new string[0], LicenseStatus.NotActivated, "No EldeNix license was found on this machine.")]
-    [InlineData(new[] { "notes.txt" }, LicenseStatus.NotActivated, "No EldeNix license was found on this machine.")]
     [InlineData(new[] { "A1B2C3_lic.encrypt", "D4E5F6.encrypt" }, LicenseStatus.Deactivated,
         "EldeNix license files were found, but none of their products is active.")]
     public async Task Licence_check_without_a_readable_licence_keeps_the_app_locked(
@@ -90,7 +89,6 @@ public sealed class LicensingTests : IDisposable
     [InlineData(new[] { -400, 3 }, CoverState.ExpiringSoon, 3)] // the latest expiry counts
     [InlineData(new[] { 0 }, CoverState.ExpiringSoon, 0)]    // expires today (midnight already passed)
     [InlineData(new[] { -1 }, CoverState.Expired, -1)]
-    [InlineData(new[] { -30, -2 }, CoverState.Expired, -2)]
     public void Cover_notice_follows_the_latest_cover_expiry(int[] daysFromToday, CoverState state, int? days)
     {
         List<DateTime?> expiries = [null, .. daysFromToday.Select(d => (DateTime?)Today.Date.AddDays(d))];

@@ -141,23 +141,17 @@ public sealed class RunNowTests : IClassFixture<SqlServerStandInFixture>
     private readonly SqlServerStandInFixture _sql;
     public RunNowTests(SqlServerStandInFixture sql) => _sql = sql;
 
-    private sealed class States : IProgress<JobQueueState>
-    {
-        public List<JobQueueState> Seen { get; } = new();
-        public void Report(JobQueueState value) { lock (Seen) Seen.Add(value); }
-    }
-
     [Fact]
     public async Task Run_now_backs_up_one_schedule_and_reports_it_running()
     {
         await using var env = await CoreHost.StartAsync(_sql, startHost: false);
         var schedule = await env.AddScheduleAsync("Manual");
-        var states = new States();
+        var states = new Reports<JobQueueState>();
 
         var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId, progress: states));
 
         Assert.True(result.Success, result.ErrorMessage);
-        Assert.Equal([JobQueueState.Running], states.Seen);
+        Assert.Equal([JobQueueState.Running], states.Values);
         Assert.Equal(new FileInfo(result.BackupFilePath!).Length, result.BackupSizeBytes);
         Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(schedule.JobId)).Status);
     }

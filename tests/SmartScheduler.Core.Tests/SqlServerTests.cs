@@ -142,7 +142,7 @@ public sealed class SqlServerStandInTests : IClassFixture<SqlServerStandInFixtur
     [Fact]
     public async Task Backup_writes_the_file_and_returns_its_size_and_progress()
     {
-        var progress = new Percentages();
+        var progress = new Reports<int>();
         var result = await BackUpAsync(Database, progress: progress);
 
         Assert.True(result.Success, result.ErrorMessage);
@@ -299,13 +299,5 @@ public sealed class SqlServerStandInTests : IClassFixture<SqlServerStandInFixtur
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
-    }
-
-    /// <summary>Collects reports as they come, unlike Progress&lt;T&gt;, which posts them later.</summary>
-    private sealed class Percentages : IProgress<int>
-    {
-        public List<int> Values { get; } = [];
-
-        public void Report(int value) => Values.Add(value);
     }
 }

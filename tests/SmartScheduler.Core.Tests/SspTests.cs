@@ -166,7 +166,7 @@ public class SspTests
 internal sealed class SspEnv : IAsyncDisposable
 {
     public const string Email = "operator@example.test";
-    private const string Password = "secret";
+    public const string Password = "secret";
 
     private readonly TestDb _testDb = new();
     private IServiceScope _scope = null!;

@@ -47,3 +47,14 @@ public sealed class TestDb : IDisposable
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 }
+
+/// <summary>Collects progress reports as they come, unlike Progress&lt;T&gt;, which posts them later.</summary>
+internal sealed class Reports<T> : IProgress<T>
+{
+    public List<T> Values { get; } = [];
+
+    public void Report(T value)
+    {
+        lock (Values) Values.Add(value);
+    }
+}

@@ -116,10 +116,12 @@ public class BackupJobExecutor
             _tracker.Clear(log.LogId);
         }
 
+        // Still Running here means every step passed; a failed weekday copy alone makes it partial.
         if (log.Status == ExecutionStatus.Running)
+        {
             log.Status = log.WeekdayCopyError is null ? ExecutionStatus.Success : ExecutionStatus.SuccessWithError;
-        if (log.Status == ExecutionStatus.SuccessWithError && log.FailureStage == ExecutionFailureStage.WeekdayCopy)
             log.ErrorMessage = log.WeekdayCopyError;
+        }
         log.CompletedAt = MalaysiaTime.Now;
         log.DurationSeconds = (int)Math.Round(stopwatch.Elapsed.TotalSeconds);
         schedule.LastRunAt = log.StartedAt;
