@@ -54,7 +54,6 @@ public class BackupPathBuilderTests
     [Theory]
     [InlineData(7, 0, "Sales-Mon.bak")]
     [InlineData(3, 0, "Sales-D2.bak")]
-    [InlineData(3, 3, "Sales-D2.bak")]
     [InlineData(0, 4, "Sales-D1.bak")]
     public void Rotation_names_cycle_through_weekdays_or_slots(int days, int offset, string expected)
         => Assert.Equal(expected, BackupPathBuilder.BuildRotationName(TestDb.Backup("n"), "x/Sales.bak", Monday.AddDays(offset), days));

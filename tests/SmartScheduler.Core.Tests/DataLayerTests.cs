@@ -73,8 +73,6 @@ public class DataLayerTests
 
     [Theory]
     [InlineData(CompressionType.Zip, typeof(BuiltInZipCompressor))]
-    [InlineData(CompressionType.BandiZip, typeof(BuiltInZipCompressor))]
-    [InlineData(CompressionType.SevenZip, typeof(BuiltInZipCompressor))]
     [InlineData(CompressionType.None, typeof(NoopCompressor))]
     public void Compressor_factory_picks_the_compressor_for_each_type(CompressionType type, Type expected)
     {

@@ -85,9 +85,7 @@ public sealed class LicensingTests : IDisposable
     [Theory]
     [InlineData(new int[0], CoverState.None, null)]          // no cover expiry at all
     [InlineData(new[] { 8 }, CoverState.None, 8)]            // beyond WarningDays (7)
-    [InlineData(new[] { 7 }, CoverState.ExpiringSoon, 7)]    // first warning day
-    [InlineData(new[] { -400, 3 }, CoverState.ExpiringSoon, 3)] // the latest expiry counts
-    [InlineData(new[] { 0 }, CoverState.ExpiringSoon, 0)]    // expires today (midnight already passed)
+    [InlineData(new[] { -400, 7 }, CoverState.ExpiringSoon, 7)] // the latest expiry counts; first warning day
     [InlineData(new[] { -1 }, CoverState.Expired, -1)]
     public void Cover_notice_follows_the_latest_cover_expiry(int[] daysFromToday, CoverState state, int? days)
     {

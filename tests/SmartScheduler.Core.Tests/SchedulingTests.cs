@@ -45,22 +45,6 @@ public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
     }
 
     [Fact]
-    public async Task A_firing_on_a_day_that_is_not_ticked_is_skipped()
-    {
-        await using var env = await CoreHost.StartAsync(_sql);
-        var notToday = BackupPathBuilder.DayFlag(MalaysiaTime.Now.AddDays(1).DayOfWeek);
-        var schedule = await env.AddScheduleAsync("Tomorrow only", s => s.DaysOfWeek = notToday);
-        var scheduler = await env.Get<ISchedulerFactory>().GetScheduler();
-        await env.Get<SchedulerHost>().SyncSchedulesAsync(default);
-
-        await scheduler.TriggerJob(new JobKey($"job-{schedule.JobId}", "smartscheduler"));
-        await Task.Delay(3000);
-
-        Assert.Empty(await env.LogsAsync(schedule.JobId));
-        Assert.Null((await env.ReloadAsync(schedule.JobId)).LastStatus);
-    }
-
-    [Fact]
     public async Task Failing_backup_records_the_error_marks_the_schedule_failed_and_mails_one_alert()
     {
         await using var env = await CoreHost.StartAsync(_sql);
@@ -99,6 +83,33 @@ public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
         Assert.Equal(["a.csv", "b.csv"], env.Portal.Files.Select(f => f.Name).Order());
         Assert.Equal(["skip.txt"], Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         Assert.Equal(UploadStatus.Success, Assert.Single(await env.LogsAsync(schedule.JobId)).UploadStatus);
+    }
+}
+
+/// <summary>A day that is not ticked (its own class, so its wait for the cron minute runs beside the other tests).</summary>
+public sealed class SkippedDayTests : IClassFixture<SqlServerStandInFixture>
+{
+    private readonly SqlServerStandInFixture _sql;
+    public SkippedDayTests(SqlServerStandInFixture sql) => _sql = sql;
+
+    [Fact]
+    public async Task A_firing_on_a_day_that_is_not_ticked_is_skipped()
+    {
+        await using var env = await CoreHost.StartAsync(_sql);
+        // Three days ahead: neither today nor the day a slot near midnight serves.
+        var otherDay = BackupPathBuilder.DayFlag(MalaysiaTime.Now.AddDays(3).DayOfWeek);
+        var schedule = await env.AddScheduleAsync("Other day only", s => (s.DaysOfWeek, s.FixedTime) = (otherDay, ScheduledRunTests.NextFireMinute()));
+        var scheduler = await env.Get<ISchedulerFactory>().GetScheduler();
+        await env.Get<SchedulerHost>().SyncSchedulesAsync(default);
+        var trigger = new TriggerKey($"trigger-{schedule.JobId}", "smartscheduler");
+
+        for (var i = 0; i < 200 && (await scheduler.GetTrigger(trigger))!.GetPreviousFireTimeUtc() is null; i++) await Task.Delay(500);
+        await Task.Delay(1000);
+        while ((await scheduler.GetCurrentlyExecutingJobs()).Count > 0) await Task.Delay(200);
+
+        Assert.NotNull((await scheduler.GetTrigger(trigger))!.GetPreviousFireTimeUtc());
+        Assert.Empty(await env.LogsAsync(schedule.JobId));
+        Assert.Null((await env.ReloadAsync(schedule.JobId)).LastStatus);
     }
 }
 

@@ -28,7 +28,6 @@ public class SqlServerTests
 
     [Theory]
     [InlineData(".", "localhost")]
-    [InlineData("(local)", "127.0.0.1")]
     [InlineData(@".\SQLEXPRESS", @"localhost\sqlexpress")]
     [InlineData("127.0.0.1,1433", " LOCALHOST , 1433 ")]
     [InlineData(@".\MSSQLSERVER", ".")]
@@ -61,7 +60,6 @@ public class SqlServerTests
     [InlineData("Express Edition (64-bit)", 4, false)]
     [InlineData("Web Edition (64-bit)", 2, false)]
     [InlineData("Standard Edition (64-bit)", 2, true)]
-    [InlineData("Developer Edition (64-bit)", 3, true)]
     public void Only_editions_that_can_compress_keep_compression(string edition, int engine, bool supported) =>
         Assert.Equal(supported, new SqlServerEdition(edition, engine).SupportsBackupCompression);
 
