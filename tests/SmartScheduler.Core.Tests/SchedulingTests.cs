@@ -7,6 +7,7 @@ using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Data.Entities;
 using SmartScheduler.Core.Data.Enums;
 using SmartScheduler.Core.Execution;
+using SmartScheduler.Core.Licensing;
 using SmartScheduler.Core.Scheduling;
 using SmartScheduler.Core.Time;
 
@@ -22,7 +23,7 @@ public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
     internal static TimeOnly NextFireMinute() => TimeOnly.FromDateTime(DateTime.Now.AddSeconds(70));
 
     [Fact]
-    public async Task Fixed_time_schedule_fires_on_time_and_leaves_backup_zip_upload_and_success_row()
+    public async Task Without_a_licence_a_due_schedule_fires_but_is_only_recorded_as_skipped()
     {
         await using var env = await CoreHost.StartAsync(_sql);
         var schedule = await env.AddScheduleAsync("Nightly", s =>
@@ -34,8 +35,35 @@ public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
 
         var run = await env.FinishedRunAsync(schedule.JobId, TimeSpan.FromSeconds(100));
 
+        var licence = env.Get<ILicenseService>().Current;
+        Assert.False(licence.IsRunAllowed);
+        Assert.Equal((ExecutionStatus.Skipped, licence.DisplayMessage), (run.Status, run.ErrorMessage));
+        Assert.Single(await env.LogsAsync(schedule.JobId));
+        Assert.False(Directory.Exists(Path.Combine(env.Folder, "bak")));
+        Assert.Empty(env.Portal.Files);
+        var after = await env.ReloadAsync(schedule.JobId);
+        Assert.Equal((null, null), (after.LastStatus, after.LastRunAt));
+        Assert.Equal(0, env.Mail.ReceivedEmailCount);
+    }
+
+    [Fact]
+    public async Task Backup_run_keeps_the_weekday_copy_verifies_zips_uploads_and_leaves_a_success_row()
+    {
+        await using var env = await CoreHost.StartAsync(_sql, startHost: false);
+        var schedule = await env.AddScheduleAsync("Nightly", s =>
+        {
+            (s.IsDaily, s.OrganizeByDay, s.DailyCopyDays, s.VerifyBackupAfterCreation) = (true, true, DaysOfWeekFlags.All, true);
+            (s.CompressionType, s.UploadToSsp, s.SspCredentialId) = (CompressionType.Zip, true, env.CredentialId);
+        });
+
+        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.RunAsync(schedule.JobId, default, null, null));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var run = Assert.Single(await env.LogsAsync(schedule.JobId));
         Assert.Equal(ExecutionStatus.Success, run.Status);
         Assert.True(File.Exists(run.BackupFilePath) && new FileInfo(run.BackupFilePath!).Length == run.BackupFileSizeBytes);
+        var copy = BackupPathBuilder.BuildWeekdayCopyPath(schedule, run.BackupFilePath!, run.StartedAt);
+        Assert.Equal(File.ReadAllBytes(run.BackupFilePath!), File.ReadAllBytes(copy));
         Assert.True(File.Exists(run.ZipFilePath));
         var uploaded = Assert.Single(env.Portal.Files);
         Assert.Equal(("Sales.zip", UploadStatus.Success, uploaded.Hash), (uploaded.Name, run.UploadStatus, run.SspFileId));
@@ -50,7 +78,7 @@ public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
         await using var env = await CoreHost.StartAsync(_sql);
         var schedule = await env.AddScheduleAsync("Gone", s => s.DatabaseName = "NoSuchDb");
 
-        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId));
+        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.RunAsync(schedule.JobId, default, null, null));
 
         var run = Assert.Single(await env.LogsAsync(schedule.JobId));
         Assert.Equal((false, ExecutionStatus.Failed, run.LogId), (result.Success, run.Status, result.LogId!.Value));
@@ -77,7 +105,7 @@ public sealed class ScheduledRunTests : IClassFixture<SqlServerStandInFixture>
             (s.UploadToSsp, s.SspCredentialId) = (true, env.CredentialId);
         });
 
-        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId));
+        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.RunAsync(schedule.JobId, default, null, null));
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(["a.csv", "b.csv"], env.Portal.Files.Select(f => f.Name).Order());
@@ -153,51 +181,51 @@ public sealed class RunNowTests : IClassFixture<SqlServerStandInFixture>
     public RunNowTests(SqlServerStandInFixture sql) => _sql = sql;
 
     [Fact]
-    public async Task Run_now_backs_up_one_schedule_and_reports_it_running()
+    public async Task A_run_waits_for_a_free_slot_under_the_limit_then_backs_up()
     {
         await using var env = await CoreHost.StartAsync(_sql, startHost: false);
         var schedule = await env.AddScheduleAsync("Manual");
+        var concurrency = env.Get<JobConcurrencyCoordinator>();
+        await concurrency.SaveAsync(true, 1);
         var states = new Reports<JobQueueState>();
 
-        var result = await env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.ExecuteAsync(schedule.JobId, progress: states));
+        var busy = await concurrency.AcquireAsync(0);
+        var running = env.InScopeAsync<BackupJobExecutor, BackupExecutionResult>(e => e.RunAsync(schedule.JobId, default, states, null));
+        await WaitUntilAsync(() => concurrency.Snapshot.WaitingJobs == 1);
+        Assert.Empty(await env.LogsAsync(schedule.JobId));
+        busy.Dispose();
+        var result = await running;
 
         Assert.True(result.Success, result.ErrorMessage);
-        Assert.Equal([JobQueueState.Running], states.Values);
+        Assert.Equal([JobQueueState.Waiting, JobQueueState.Running], states.Values);
         Assert.Equal(new FileInfo(result.BackupFilePath!).Length, result.BackupSizeBytes);
         Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(schedule.JobId)).Status);
     }
 
     [Fact]
-    public async Task Queue_waits_for_a_free_slot_runs_each_schedule_and_stop_drops_the_waiting_ones()
+    public async Task Queue_runs_each_schedule_in_turn_and_stop_drops_the_waiting_ones()
     {
         await using var env = await CoreHost.StartAsync(_sql, startHost: false);
         var first = await env.AddScheduleAsync("First");
-        var second = await env.AddScheduleAsync("Second", s => s.BackupFileBaseName = "Second");
-        var third = await env.AddScheduleAsync("Third", s => s.BackupFileBaseName = "Third");
-        var concurrency = env.Get<JobConcurrencyCoordinator>();
+        var second = await env.AddScheduleAsync("Second");
+        var third = await env.AddScheduleAsync("Third");
         var queue = env.Get<ManualRunQueue>();
-        await concurrency.SaveAsync(true, 1);
+        // Stop is pressed while the second one is the current run.
+        queue.StateChanged += (_, s) => { if (s.CurrentJobId == second.JobId && !s.IsStopping) queue.Stop(); };
 
-        var busy = await concurrency.AcquireAsync(0);
-        queue.Enqueue([new ManualRunRequest(first.JobId, first.Name), new ManualRunRequest(second.JobId, second.Name)]);
-        await WaitUntilAsync(() => concurrency.Snapshot.WaitingJobs == 1);
-        Assert.Empty(await env.LogsAsync(first.JobId));
-        busy.Dispose();
+        queue.Enqueue([new(first.JobId, first.Name), new(second.JobId, second.Name), new(third.JobId, third.Name)]);
         await queue.Completion;
 
-        Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(first.JobId)).Status);
-        Assert.Equal(ExecutionStatus.Success, Assert.Single(await env.LogsAsync(second.JobId)).Status);
-
-        busy = await concurrency.AcquireAsync(0);
-        queue.Enqueue([new ManualRunRequest(third.JobId, third.Name)]);
-        await WaitUntilAsync(() => concurrency.Snapshot.WaitingJobs == 1);
-        queue.Stop();
-        await queue.Completion;
-        busy.Dispose();
-
-        Assert.True(queue.Snapshot.WasStopped);
+        // Without a licence each run that starts is recorded as skipped, with the licence's text.
+        var message = env.Get<ILicenseService>().Current.DisplayMessage;
+        var firstRun = Assert.Single(await env.LogsAsync(first.JobId));
+        var secondRun = Assert.Single(await env.LogsAsync(second.JobId));
+        Assert.True(firstRun.LogId < secondRun.LogId);
+        Assert.All([firstRun, secondRun], r => Assert.Equal((ExecutionStatus.Skipped, message), (r.Status, r.ErrorMessage)));
         Assert.Empty(await env.LogsAsync(third.JobId));
-        Assert.Equal(0, concurrency.Snapshot.ActiveJobs);
+        var done = queue.Snapshot;
+        Assert.Equal((true, 2, 1), (done.WasStopped, done.Failed, done.Dropped));
+        Assert.All(done.Failures, f => Assert.Equal(message, f.Reason));
     }
 
     private static async Task WaitUntilAsync(Func<bool> condition)

@@ -6,6 +6,7 @@ using SmartScheduler.Core.Compression;
 using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Data.Entities;
 using SmartScheduler.Core.Data.Enums;
+using SmartScheduler.Core.Licensing;
 using SmartScheduler.Core.Notifications;
 using SmartScheduler.Core.Ssp;
 using SmartScheduler.Core.Time;
@@ -28,6 +29,7 @@ public class BackupJobExecutor
     private readonly JobConcurrencyCoordinator _concurrency;
     private readonly ShutdownCoordinator _shutdown;
     private readonly SmtpSettingsService _smtp;
+    private readonly ILicenseService _licence;
     private readonly ILogger<BackupJobExecutor> _logger;
 
     public BackupJobExecutor(
@@ -40,6 +42,7 @@ public class BackupJobExecutor
         JobConcurrencyCoordinator concurrency,
         ShutdownCoordinator shutdown,
         SmtpSettingsService smtp,
+        ILicenseService licence,
         ILogger<BackupJobExecutor> logger)
     {
         _db = db;
@@ -51,19 +54,32 @@ public class BackupJobExecutor
         _concurrency = concurrency;
         _shutdown = shutdown;
         _smtp = smtp;
+        _licence = licence;
         _logger = logger;
     }
 
     /// <summary>
     /// <paramref name="dueAt"/> is the Malaysia-time slot this run serves; day folders and names
     /// follow its day. LogId is null when the run gave up before it was recorded (schedule gone or
-    /// switched off). Cancellation while waiting for a slot is thrown to the caller.
+    /// switched off). Cancellation while waiting for a slot is thrown to the caller. The licence
+    /// is asked first: a run it does not allow is only recorded as Skipped with its message.
     /// </summary>
     public async Task<BackupExecutionResult> ExecuteAsync(
         int jobId,
         CancellationToken ct = default,
         IProgress<JobQueueState>? progress = null,
         DateTime? dueAt = null)
+    {
+        // The first check may not have finished yet at start; then this run waits for one.
+        var licence = _licence.Current.Status == LicenseStatus.Unknown ? await _licence.CheckAsync(ct) : _licence.Current;
+        return licence.IsRunAllowed
+            ? await RunAsync(jobId, ct, progress, dueAt)
+            : await RecordSkippedAsync(jobId, licence.DisplayMessage, ct);
+    }
+
+    /// <summary>The run itself, once the licence allows it.</summary>
+    internal async Task<BackupExecutionResult> RunAsync(
+        int jobId, CancellationToken ct, IProgress<JobQueueState>? progress, DateTime? dueAt)
     {
         var stopwatch = Stopwatch.StartNew();
         using var busy = _shutdown.BeginBackup();
@@ -136,6 +152,28 @@ public class BackupJobExecutor
         stopwatch.Stop();
         return new BackupExecutionResult(log.LogId, log.Status != ExecutionStatus.Failed, log.BackupFilePath,
             log.BackupFileSizeBytes, log.ZipFilePath, log.ZipFileSizeBytes, stopwatch.Elapsed, log.ErrorMessage, log.Status);
+    }
+
+    /// <summary>One Skipped row with the licence's message; the schedule's last run stays as it was.</summary>
+    private async Task<BackupExecutionResult> RecordSkippedAsync(int jobId, string message, CancellationToken ct)
+    {
+        var schedule = await _db.Schedules.AsNoTracking().FirstOrDefaultAsync(s => s.JobId == jobId, ct);
+        if (schedule is null)
+            return new BackupExecutionResult(null, false, null, null, null, null, TimeSpan.Zero, $"Schedule {jobId} no longer exists.");
+        var now = MalaysiaTime.Now;
+        var log = new ExecutionLog
+        {
+            JobId = jobId,
+            DatabaseName = schedule.DatabaseName,
+            StartedAt = now,
+            CompletedAt = now,
+            Status = ExecutionStatus.Skipped,
+            ErrorMessage = message,
+        };
+        _db.ExecutionLogs.Add(log);
+        await _db.SaveChangesAsync(ct);
+        _logger.LogWarning("JobId={JobId} ('{Name}') skipped: {Message}", jobId, schedule.Name, message);
+        return new BackupExecutionResult(log.LogId, false, null, null, null, null, TimeSpan.Zero, message, ExecutionStatus.Skipped);
     }
 
     private async Task RunBackupAsync(Schedule schedule, ExecutionLog log, DateTime? dueAt, CancellationToken ct)

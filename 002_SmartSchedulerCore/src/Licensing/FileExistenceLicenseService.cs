@@ -21,7 +21,12 @@ public class FileExistenceLicenseService
         ct.ThrowIfCancellationRequested();
         var file = _options.SearchDirectories
             .Where(Directory.Exists)
-            .SelectMany(dir => Directory.EnumerateFiles(dir, "*.encrypt", SearchOption.TopDirectoryOnly))
+            .SelectMany(dir =>
+            {
+                // A folder that cannot be listed is skipped, so this fallback never throws.
+                try { return Directory.GetFiles(dir, "*.encrypt", SearchOption.TopDirectoryOnly); }
+                catch (Exception) { return []; }
+            })
             .FirstOrDefault();
 
         return Task.FromResult(file is null
