@@ -1,9 +1,11 @@
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
+using MigraDoc;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Tables;
 using MigraDoc.Rendering;
+using PdfSharp.Fonts;
 using SmartScheduler.Core.Data.Enums;
 using SmartScheduler.Core.Data.Entities;
 using SmartScheduler.Core.Time;
@@ -313,6 +315,9 @@ public sealed class HistoryReportExporter
         footer.AddText(" of ");
         footer.AddNumPagesField();
 
+        // The served PDFsharp build resolves no fonts by itself; MigraDoc's error font is the report's own.
+        GlobalFontSettings.FontResolver ??= new SegoeUiFontResolver();
+        PredefinedFontsAndChars.ErrorFontName = "Segoe UI";
         var renderer = new PdfDocumentRenderer { Document = pdfDocument };
         renderer.RenderDocument();
         renderer.PdfDocument.Save(filePath);
