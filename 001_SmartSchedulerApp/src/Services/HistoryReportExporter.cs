@@ -315,7 +315,7 @@ public sealed class HistoryReportExporter
         footer.AddText(" of ");
         footer.AddNumPagesField();
 
-        // The served PDFsharp build resolves no fonts by itself; MigraDoc's error font is the report's own.
+        // PDFsharp's Core build resolves no fonts by itself; MigraDoc's error font is the report's own.
         GlobalFontSettings.FontResolver ??= new SegoeUiFontResolver();
         PredefinedFontsAndChars.ErrorFontName = "Segoe UI";
         var renderer = new PdfDocumentRenderer { Document = pdfDocument };
@@ -387,7 +387,7 @@ public sealed class HistoryReportExporter
         public int Count(ExecutionStatus status) => Rows.Count(row => row.Status == status);
     }
 
-    private sealed record HistoryReportRow(
+    internal sealed record HistoryReportRow(
         long LogId,
         int? JobId,
         string ScheduleName,
@@ -443,7 +443,7 @@ public sealed class HistoryReportExporter
         /// The fallback order is job name, then "Job #id", then the legacy code, then "Deleted /
         /// legacy". For example, JobId 42 with no named job gives "Job #42".
         /// </summary>
-        private static string GetScheduleName(ExecutionLog log)
+        internal static string GetScheduleName(ExecutionLog log)
         {
             if (!string.IsNullOrWhiteSpace(log.Job?.Name))
             {

@@ -80,7 +80,7 @@ public partial class HistoryViewModel : ObservableObject
         }
 
         Line("Log", $"#{log.LogId}");
-        Line("Schedule", log.Job?.Name ?? (log.JobId is int id ? $"Job #{id}" : log.LegacyJobCode ?? "Deleted / legacy"));
+        Line("Schedule", HistoryReportExporter.HistoryReportRow.GetScheduleName(log));
         Line("Server", log.ServerName);
         Line("Database", log.DatabaseName);
         Line("Started", log.StartedAt.ToString("yyyy-MM-dd HH:mm:ss"));
