@@ -35,6 +35,9 @@ public sealed class SspStandInOptions
 
     /// <summary>How long each tus chunk or S3 part is held before the portal answers.</summary>
     public TimeSpan ChunkDelay { get; set; }
+
+    /// <summary>The sub-path the portal is hosted under, such as "/ssp"; "" serves it at the root.</summary>
+    public string PathBase { get; set; } = "";
 }
 
 public sealed class SspStandIn : IAsyncDisposable
@@ -44,16 +47,18 @@ public sealed class SspStandIn : IAsyncDisposable
     private readonly WebApplication _app;
     private readonly PortalStore _store;
     private readonly bool _ownsFolder;
+    private readonly string _pathBase;
 
-    private SspStandIn(WebApplication app, PortalStore store, bool ownsFolder)
+    private SspStandIn(WebApplication app, PortalStore store, bool ownsFolder, string pathBase)
     {
         _app = app;
         _store = store;
         _ownsFolder = ownsFolder;
+        _pathBase = pathBase;
     }
 
-    /// <summary>http://127.0.0.1:PORT — the SSP connection's base URL.</summary>
-    public string BaseUrl => _app.Urls.First();
+    /// <summary>http://127.0.0.1:PORT plus the path base — the SSP connection's base URL.</summary>
+    public string BaseUrl => _app.Urls.First() + _pathBase;
 
     public string StorageFolder => _store.Folder;
 
@@ -70,7 +75,7 @@ public sealed class SspStandIn : IAsyncDisposable
         var store = new PortalStore(folder);
         Map(app, store, options);
         await app.StartAsync();
-        return new SspStandIn(app, store, options.StorageFolder is null);
+        return new SspStandIn(app, store, options.StorageFolder is null, options.PathBase);
     }
 
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
@@ -103,7 +108,7 @@ public sealed class SspStandIn : IAsyncDisposable
             Convert.ToHexStringLower(HMACSHA256.HashData(signingKey, Encoding.UTF8.GetBytes($"{uploadId}/{part}")));
         string UserOf(HttpContext ctx) => (string)ctx.Items["user"]!;
 
-        var api = app.MapGroup("/api/v1");
+        var api = app.MapGroup(options.PathBase + "/api/v1");
 
         api.MapPost("/auth/login", (LoginBody body) =>
         {
@@ -164,7 +169,7 @@ public sealed class SspStandIn : IAsyncDisposable
             int? parentId = meta.TryGetValue("parentId", out var p) ? int.Parse(p) : null;
             var upload = store.Begin(UserOf(ctx), length, name, parentId, meta.GetValueOrDefault("duplicateStrategy"));
             ctx.Response.Headers["Tus-Resumable"] = "1.0.0";
-            return Results.Created($"/api/v1/tus/upload/{upload.Key}", (object?)null);
+            return Results.Created($"{options.PathBase}/api/v1/tus/upload/{upload.Key}", (object?)null);
         });
 
         authed.MapMethods("/tus/upload/{key}", ["HEAD"], (HttpContext ctx, string key) =>

@@ -74,7 +74,8 @@ public class SspTests
     [InlineData(true, "s3")]
     public async Task Upload_stores_the_same_bytes_under_the_remote_name_replacing_the_earlier_one(bool s3Backend, string via)
     {
-        await using var env = await SspEnv.StartAsync(s3Backend);
+        // The portal is hosted under a sub-path, which every request keeps.
+        await using var env = await SspEnv.StartAsync(s3Backend, portal: o => o.PathBase = "/ssp");
         var id = await env.ConnectAsync();
         var uploads = env.Get<SspUploadService>();
         var first = env.WriteFile("Sales.bak", 100_000);

@@ -68,12 +68,12 @@ public class S3MultipartUploadClient
         {
             await using var file = File.OpenRead(localFile);
             size = file.Length;
-            var created = await PostAsync<CreateResponse>("/api/v1/s3/multipart/create",
+            var created = await PostAsync<CreateResponse>("api/v1/s3/multipart/create",
                 new { filename = name, mime = Mime, size, extension, backendId, uploadType = extensionOrScope, parentId = parentFolderId }, ct);
             (key, uploadId) = (created.Key, created.UploadId);
 
             int partCount = (int)Math.Max(1, (size + PartSize - 1) / PartSize);
-            var signed = await PostAsync<SignResponse>("/api/v1/s3/multipart/batch-sign-part-urls",
+            var signed = await PostAsync<SignResponse>("api/v1/s3/multipart/batch-sign-part-urls",
                 new { key, uploadId, partNumbers = Enumerable.Range(1, partCount) }, ct);
 
             var parts = new List<object>();
@@ -93,8 +93,8 @@ public class S3MultipartUploadClient
             // From here on a lost answer leaves the outcome unknown: the portal may have the file.
             try
             {
-                await PostAsync<object>("/api/v1/s3/multipart/complete", new { key, uploadId, parts }, ct);
-                var entry = (await PostAsync<SspFileEntryResponse>("/api/v1/s3/entries",
+                await PostAsync<object>("api/v1/s3/multipart/complete", new { key, uploadId, parts }, ct);
+                var entry = (await PostAsync<SspFileEntryResponse>("api/v1/s3/entries",
                     new { key, filename = name, size, extension, mime = Mime, backendId, uploadType = extensionOrScope, parentId = parentFolderId, duplicateStrategy }, ct)).FileEntry;
                 if (entry is null) return Failed("FileEntry missing in response");
                 return new S3MultipartUploadResult(true, null, false, entry.Id, entry.FileName, entry.Hash, sent, entry.FileSize, watch.Elapsed);

@@ -39,7 +39,7 @@ namespace SmartScheduler.Core.Ssp
         /// </summary>
         public async Task<SspUploadBackend?> GetUploadBackendAsync(string uploadType, CancellationToken ct)
         {
-            using var res = await _http.GetAsync("/api/v1/bootstrap-data", ct);
+            using var res = await _http.GetAsync("api/v1/bootstrap-data", ct);
             await EnsureSuccessAsync(res, ct);
 
             // The "data" property holds the bootstrap payload as a JSON string, so it is parsed
@@ -89,7 +89,7 @@ namespace SmartScheduler.Core.Ssp
         {
             // Fetches /bootstrap-data again rather than sharing a result with
             // GetUploadBackendAsync.
-            using var res = await _http.GetAsync("/api/v1/bootstrap-data", ct);
+            using var res = await _http.GetAsync("api/v1/bootstrap-data", ct);
             await EnsureSuccessAsync(res, ct);
 
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(ct));
@@ -127,14 +127,14 @@ namespace SmartScheduler.Core.Ssp
         public async Task<SspLoginResponse> LoginAsync(string email, string password, string tokenName, CancellationToken ct)
         {
             var body = new SspLoginRequest(email, password, tokenName);
-            using var res = await _http.PostAsJsonAsync("/api/v1/auth/login", body, JsonOpts, ct);
+            using var res = await _http.PostAsJsonAsync("api/v1/auth/login", body, JsonOpts, ct);
             return await ReadJsonOrThrowAsync<SspLoginResponse>(res, ct);
         }
 
         /// <summary>Fetches the user the current access token belongs to.</summary>
         public async Task<SspUser> GetMeAsync(CancellationToken ct)
         {
-            using var res = await _http.GetAsync("/api/v1/users/me", ct);
+            using var res = await _http.GetAsync("api/v1/users/me", ct);
             var body = await ReadJsonOrThrowAsync<SspUserMeResponse>(res, ct);
             // A 2xx without a user throws with the success status and no error body.
             return body.User ?? throw new SspApiException("Empty user in /users/me response", res.StatusCode, null);
@@ -143,14 +143,14 @@ namespace SmartScheduler.Core.Ssp
         public async Task<SspFolder> CreateFolderAsync(string name, int? parentId, CancellationToken ct)
         {
             var body = new SspFolderRequest(name, parentId);
-            using var res = await _http.PostAsJsonAsync("/api/v1/folders", body, JsonOpts, ct);
+            using var res = await _http.PostAsJsonAsync("api/v1/folders", body, JsonOpts, ct);
             var parsed = await ReadJsonOrThrowAsync<SspFolderResponse>(res, ct);
             return parsed.Folder ?? throw new SspApiException("Folder missing in response", res.StatusCode, null);
         }
 
         public async Task<SspSpaceUsageResponse> GetSpaceUsageAsync(CancellationToken ct)
         {
-            using var res = await _http.GetAsync("/api/v1/user/space-usage", ct);
+            using var res = await _http.GetAsync("api/v1/user/space-usage", ct);
             return await ReadJsonOrThrowAsync<SspSpaceUsageResponse>(res, ct);
         }
 
@@ -184,14 +184,14 @@ namespace SmartScheduler.Core.Ssp
             if (parentId.HasValue)
                 multipart.Add(new StringContent(parentId.Value.ToString()), "parentId");
 
-            using var res = await _http.PostAsync("/api/v1/file-entries", multipart, ct);
+            using var res = await _http.PostAsync("api/v1/file-entries", multipart, ct);
             var parsed = await ReadJsonOrThrowAsync<SspFileEntryResponse>(res, ct);
             return parsed.FileEntry ?? throw new SspApiException("FileEntry missing in response", res.StatusCode, null);
         }
 
         public async Task RevokeTokenAsync(int tokenId, CancellationToken ct)
         {
-            using var res = await _http.DeleteAsync($"/api/v1/access-tokens/{tokenId}", ct);
+            using var res = await _http.DeleteAsync($"api/v1/access-tokens/{tokenId}", ct);
             await EnsureSuccessAsync(res, ct);
         }
 

@@ -39,9 +39,9 @@ namespace SmartScheduler.Core.Ssp
         {
             // Each call returns a new HttpClient, so headers set here do not leak between clients.
             var http = _httpFactory.CreateClient("Ssp");
-            // Request paths start with "/", so any path in the base URL, such as /ssp, is replaced
-            // rather than prefixed.
-            http.BaseAddress = new Uri(baseUrl.TrimEnd('/'));
+            // Request paths are relative and the base address ends in "/", so a path in the base
+            // URL, such as /ssp, is kept as their prefix.
+            http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
             http.DefaultRequestHeaders.Accept.Clear();
             http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             // A null or empty token gives an unauthenticated client, as login needs.

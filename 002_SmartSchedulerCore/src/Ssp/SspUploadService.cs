@@ -273,7 +273,7 @@ namespace SmartScheduler.Core.Ssp
             _logger.LogInformation(
                 "S3 multipart upload OK for {File} — fileEntryId={Id}, name={Name}, {Bytes} bytes in {Duration}.",
                 filePath, result.FileEntryId, result.FileName, result.BytesSent, result.Duration);
-            // This path does no local size comparison. BytesSent uses the size the server reports
+            // This path does no local size comparison. FileSizeBytes takes the size the server reports
             // when there is one and otherwise falls back to the bytes sent.
             return new SspUploadResult(
                 Success:      true,

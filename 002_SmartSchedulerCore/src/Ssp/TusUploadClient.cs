@@ -20,8 +20,8 @@ public record TusFinalizeResult(bool Success, string? ErrorMessage, int? FileEnt
 /// </summary>
 public class TusUploadClient
 {
-    private const string UploadPath = "/api/v1/tus/upload";
-    private const string EntriesPath = "/api/v1/tus/entries";
+    private const string UploadPath = "api/v1/tus/upload";
+    private const string EntriesPath = "api/v1/tus/entries";
     private const int ChunkSize = 5 * 1024 * 1024;
     private const int MaxRetries = 3;
 
