@@ -364,6 +364,12 @@ namespace SmartScheduler.Core.Execution
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Run now queue: JobId={JobId} could not run.", job.JobId);
+                // A backup that had begun running failed; it did not fail to start.
+                lock (_sync)
+                {
+                    if (_phase == Phase.Running)
+                        return new Outcome(OutcomeKind.Failed, name, "The backup did not complete. Details were written to the log.", null);
+                }
                 return NotStarted(name, "error, details in the log", "This schedule could not run. Details were written to the log.");
             }
         }

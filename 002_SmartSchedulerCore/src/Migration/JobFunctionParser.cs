@@ -67,8 +67,10 @@ public static class JobFunctionParser
             baseName = dbName;
         }
 
-        // Neither INIT nor FORMAT in the WITH clause looks like append mode.
-        var appendMode = !Regex.IsMatch(withClause, @"\b(INIT|FORMAT)\b", RegexOptions.IgnoreCase);
+        // Neither INIT nor FORMAT in the WITH clause looks like append mode. String literals, such
+        // as NAME = N'...', are left out of the search.
+        var appendMode = !Regex.IsMatch(Regex.Replace(withClause, "N?'(?:[^']|'')*'", "''"),
+            @"\b(INIT|FORMAT)\b", RegexOptions.IgnoreCase);
 
         // Under Windows path rules, BACKUP DATABASE [Sales] TO DISK = N'D:\Bak\Sales_full.bak'
         // WITH INIT yields ("Sales", "D:\Bak", "Sales_full", false).

@@ -501,11 +501,11 @@ public class SmtpSettingsService
 
     private static string FormatDuration(int? seconds)
     {
-        // Null or negative durations print as "-". For example, 75 s prints as "1:15" and 3725 s
-        // as "1:02:05".
+        // Null or negative durations print as "-". For example, 75 s prints as "1:15", 3725 s
+        // as "1:02:05" and 90000 s as "25:00:00".
         if (!seconds.HasValue || seconds.Value < 0) return "-";
         var value = TimeSpan.FromSeconds(seconds.Value);
-        return value.ToString(seconds.Value >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
+        return seconds.Value >= 3600 ? $"{(int)value.TotalHours}:{value:mm\\:ss}" : value.ToString(@"m\:ss");
     }
 
     private static string LimitDetail(string? value)

@@ -194,9 +194,13 @@ public class SchedulesPortabilityService
         {
             ct.ThrowIfCancellationRequested();
 
-            // This runs before the clash check, so a schedule that is later skipped can still add
-            // a server connection and its warning. The SSP lookup below also counts and warns for
-            // skipped schedules.
+            // A clashing schedule in Skip mode is left before its server and SSP connection are
+            // looked up, so it adds no server connection, count or warning.
+            if (mode == ImportConflictMode.Skip && existing.ContainsKey(p.Name))
+            {
+                skipped++;
+                continue;
+            }
             var sqlConnection = ResolveImportedSqlServer(p, sqlServers, warnings);
 
             int? sspCredentialId = null;

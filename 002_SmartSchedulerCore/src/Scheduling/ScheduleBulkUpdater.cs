@@ -174,17 +174,18 @@ public static class ScheduleBulkUpdater
         if (sspProblem != null)
             return ScheduleBulkUpdateResult.Fail(sspProblem);
 
+        // Selected schedules are excluded so each appears only once in the comparison list, as its
+        // edited, tracked instance. Read before Apply, so a cancel or a failed query leaves the
+        // tracked schedules unchanged.
+        var others = await db.Schedules.AsNoTracking()
+            .Where(o => o.JobKind == JobKind.BackupDatabase && !ids.Contains(o.JobId))
+            .ToListAsync(ct);
+
         // Apply changes the tracked entities before the clash checks below, so every later early
         // return must call Revert first. Otherwise a later SaveChanges on the same context would
         // still write them.
         foreach (Schedule t in targets)
             Apply(t, update, nowUtc);
-
-        // Selected schedules are excluded so each appears only once in the comparison list, as its
-        // edited, tracked instance.
-        var others = await db.Schedules.AsNoTracking()
-            .Where(o => o.JobKind == JobKind.BackupDatabase && !ids.Contains(o.JobId))
-            .ToListAsync(ct);
 
         if (update.BackupFolder != null || update.SspUpload != null)
         {
