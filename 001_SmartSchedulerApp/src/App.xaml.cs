@@ -383,10 +383,8 @@ public partial class App : Application
                     break;
 
                 case DatabaseInstaller.InstallState.TablesMissing:
-                    // An upgrade failure is only logged. Startup then continues on the current
-                    // schema.
-                    try { await installer.EnsureSchemaUpToDateAsync(); }
-                    catch (Exception ex) { WriteCrashLog("Schema upgrade failed", ex); }
+                    // An upgrade failure goes to the outer catch, which logs and reports it.
+                    await installer.EnsureSchemaUpToDateAsync();
                     break;
 
                 case DatabaseInstaller.InstallState.DatabaseMissing:
@@ -527,7 +525,7 @@ public partial class App : Application
         Shutdown();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // The tray is disposed first, so its icon goes away even if stopping the host takes a
         // while.
@@ -538,9 +536,10 @@ public partial class App : Application
             try
             {
                 // If stopping takes longer than 10 seconds, the error is swallowed and the host is
-                // disposed anyway.
+                // disposed anyway. OnExit waits for the stop here, off the UI thread, so the
+                // process does not end before the host, licence agent and mutex are released.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                await Host.StopAsync(cts.Token);
+                Task.Run(() => Host.StopAsync(cts.Token)).GetAwaiter().GetResult();
             }
             catch { /* ignore */ }
             Host.Dispose();

@@ -65,8 +65,8 @@ public sealed class AppThemeService
         SetBrush(app, "App.Brushes.RaisedSurface", dark ? "#303640" : "#F0F1F4");
         SetBrush(app, "App.Brushes.Divider", dark ? "#3A404B" : "#EEEFF2");
         SetBrush(app, "App.Brushes.PrimaryText", dark ? "#F2F4F7" : "#1F2430");
-        SetBrush(app, "App.Brushes.SecondaryText", dark ? "#B7BEC8" : "#7A7E89");
-        SetBrush(app, "App.Brushes.TertiaryText", dark ? "#9DA6B2" : "#5A5F6E");
+        SetBrush(app, "App.Brushes.SecondaryText", dark ? "#B7BEC8" : "#5A5F6E");
+        SetBrush(app, "App.Brushes.TertiaryText", dark ? "#9DA6B2" : "#7A7E89");
         // The sidebar stays dark in the light themes too.
         SetBrush(app, "App.Brushes.Sidebar", dark ? "#101319" : "#1F2430");
         SetBrush(app, "App.Brushes.SidebarDivider", dark ? "#2D333D" : "#2F3545");

@@ -487,8 +487,8 @@ public sealed class HistoryReportExporter
         }
 
         var duration = TimeSpan.FromSeconds(seconds.Value);
-        // 125 seconds gives "2:05", and 3725 seconds gives "1:02:05".
-        return duration.ToString(seconds.Value >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
+        // 125 seconds gives "2:05", 3725 seconds gives "1:02:05" and 90000 seconds "25:00:00".
+        return seconds.Value >= 3600 ? $"{(int)duration.TotalHours}:{duration:mm\\:ss}" : duration.ToString(@"m\:ss");
     }
 
     /// <summary>

@@ -248,6 +248,7 @@ public partial class BulkEditViewModel : ObservableObject
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                 .ToList();
+            UpdateRemoteServerHint();
 
             // SSP credentials for the Credential picker.
             // Loaded here (not in the constructor) so the dialog opens fast.
@@ -632,8 +633,8 @@ public partial class BulkEditViewModel : ObservableObject
     // path typed by the user clears it.
     partial void OnBackupPathChanged(string value)
     {
-        // Also runs when Prefill sets BackupPath, which happens after _remoteServers is filled in
-        // LoadAsync.
+        // Also runs when Prefill sets BackupPath; LoadAsync works it out too once _remoteServers
+        // is filled, for a folder that Prefill leaves unchanged.
         UpdateRemoteServerHint();
     }
 

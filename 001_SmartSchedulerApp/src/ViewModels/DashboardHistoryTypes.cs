@@ -105,7 +105,8 @@ public sealed class DashboardScheduleHealth
             return $"{seconds:0.#}s";
         }
 
-        return $"{TimeSpan.FromSeconds(seconds):hh\\:mm\\:ss}";
+        var duration = TimeSpan.FromSeconds(seconds);
+        return $"{(int)duration.TotalHours:00}:{duration:mm\\:ss}";
     }
 
     private static string FormatMetricBytes(long bytes)

@@ -705,7 +705,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     private static string FormatDuration(int seconds) =>
-        seconds >= 60 ? TimeSpan.FromSeconds(seconds).ToString(@"hh\:mm\:ss") : $"{seconds}s";
+        seconds >= 60 ? $"{seconds / 3600:00}:{TimeSpan.FromSeconds(seconds):mm\\:ss}" : $"{seconds}s";
 
     private static string FormatCompactDuration(int seconds)
     {

@@ -104,13 +104,14 @@ public partial class EditDbConnectionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Any edit to the server, auth mode or credentials clears a passed test, so Save only ever
-    /// writes values that were tested as they stand.
+    /// Any edit to the server, auth mode, credentials or certificate trust clears a passed test, so
+    /// Save only ever writes values that were tested as they stand.
     /// </summary>
     partial void OnServerNameChanged(string value) => TestSucceeded = false;
     partial void OnUseWindowsAuthChanged(bool value) => TestSucceeded = false;
     partial void OnUsernameChanged(string value) => TestSucceeded = false;
     partial void OnPasswordChanged(string value) => TestSucceeded = false;
+    partial void OnTrustServerCertificateChanged(bool value) => TestSucceeded = false;
 
     [RelayCommand]
     private async Task TestAsync()
@@ -129,12 +130,14 @@ public partial class EditDbConnectionViewModel : ObservableObject
         TestStatus = "Testing connection...";
         try
         {
-            await using var conn = new SqlConnection(BuildConnectionString());
+            var tested = BuildConnectionString();
+            await using var conn = new SqlConnection(tested);
             await conn.OpenAsync();
             // The query proves the server answers commands, not just that the login was accepted.
             await using var cmd = new SqlCommand("SELECT 1", conn);
             await cmd.ExecuteScalarAsync();
-            TestSucceeded = true;
+            // An edit made while the test ran voids the pass.
+            TestSucceeded = tested == BuildConnectionString();
             TestStatusIsError = false;
             TestStatus = $"Connected to {ServerName}.";
         }

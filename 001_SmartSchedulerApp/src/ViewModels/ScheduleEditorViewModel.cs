@@ -274,9 +274,10 @@ public partial class ScheduleEditorViewModel : ObservableObject
         AppendTimestamp = s.AppendTimestamp;
         AppendMode = s.AppendMode;   // restore the saved mode
         OrganizeByDay = s.OrganizeByDay;
-        // Set through the normal setter, so OnUseCompressionChanged records the saved value as the
-        // user's wish before the rule may force it off.
+        // The saved value is the user's wish, recorded here too, since OnUseCompressionChanged does
+        // not run when the box already shows it; the rule below may then force it off.
         UseCompression = s.UseCompression;
+        _compressionWanted = s.UseCompression;
         // Forces compression off if the already-loaded server can't compress. The saved wish is
         // kept for a later switch to a server that can.
         ApplyCompressionRule();

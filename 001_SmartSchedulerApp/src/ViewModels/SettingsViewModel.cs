@@ -932,6 +932,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(SmtpRecipientSaveEnabled));
         OnPropertyChanged(nameof(SmtpTestEnabled));
+        OnPropertyChanged(nameof(SmtpCustomFieldsEnabled));
     }
 
     partial void OnSmtpUseCustomServerChanged(bool value)

@@ -150,10 +150,11 @@ public partial class SmtpSettingsViewModel : ObservableObject
         {
             using var scope = _scopes.CreateScope();
             var service = scope.GetRequiredService<SmtpSettingsService>();
-            var result = await service.TestAsync(Snapshot());
-            // The pass applies only to the fields as they were snapshotted. Any later edit clears
-            // it through the change hooks below.
-            TestSucceeded = result.Success;
+            var tested = Snapshot();
+            var result = await service.TestAsync(tested);
+            // The pass applies only to the fields as they were snapshotted. A later edit clears it
+            // through the change hooks below; one made while the test ran voids it here.
+            TestSucceeded = result.Success && tested == Snapshot();
             StatusIsError = !result.Success;
             StatusText = result.Message;
         }

@@ -221,8 +221,10 @@ public partial class SqlServerDialogViewModel : ObservableObject
                 return;
             }
 
+            var tested = (ServerName, UseWindowsAuth, Username, Password);
             var result = await svc.TestAsync(_connectionId, ServerName.Trim(), UseWindowsAuth, Username, Password);
-            TestSucceeded = result.Success;
+            // A pass counts only for the values tested; an edit made while the test ran voids it.
+            TestSucceeded = result.Success && tested == (ServerName, UseWindowsAuth, Username, Password);
             TestStatusIsError = !result.Success;
             TestStatus = result.Message;
         }

@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace SmartScheduler.App.Views;
@@ -19,6 +21,20 @@ public partial class ErrorDetailsDialog : MahApps.Metro.Controls.MetroWindow
         var dialog = new ErrorDetailsDialog(title, summary, details);
         if (owner is { IsVisible: true }) dialog.Owner = owner;
         dialog.ShowDialog();
+    }
+
+    /// <summary>
+    /// Runs an open dialog's loader; when it fails, shows the error and closes the dialog, so a
+    /// form left empty or half-filled cannot be saved.
+    /// </summary>
+    public static async Task LoadOrCloseAsync(Window dialog, Func<Task> loader)
+    {
+        try { await loader(); }
+        catch (Exception ex)
+        {
+            Show(dialog, dialog.Title, "The data for this window could not be loaded, so it closes. Nothing was changed.", ex.ToString());
+            dialog.Close();
+        }
     }
 
     private void CopyButton_Click(object sender, RoutedEventArgs e) => Clipboard.SetText(DetailsTextBox.Text);

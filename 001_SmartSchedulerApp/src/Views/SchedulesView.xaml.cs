@@ -74,11 +74,8 @@ public partial class SchedulesView : UserControl
         var vm = App.Services.GetRequiredService<BulkEditViewModel>();
         var f = new BulkEditWindow(vm) { Owner = Window.GetWindow(this) };
         // ShowDialog blocks, so the data loads from the window's Loaded event once the dialog is
-        // up. Load errors are swallowed and the dialog stays open.
-        f.Loaded += async (_, _) =>
-        {
-            try { await vm.LoadAsync(jobIds); } catch { /* ignore */ }
-        };
+        // up. A load error is shown and the dialog closes.
+        f.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(f, () => vm.LoadAsync(jobIds));
         // The list reloads only when the dialog returns true. The reload is started without
         // waiting, so this method returns at once.
         if (f.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
@@ -91,10 +88,7 @@ public partial class SchedulesView : UserControl
     {
         var vm = App.Services.GetRequiredService<CopyScheduleViewModel>();
         var f = new CopyScheduleWindow(vm) { Owner = Window.GetWindow(this) };
-        f.Loaded += async (_, _) =>
-        {
-            try { await vm.LoadAsync(jobId); } catch { /* ignore */ }
-        };
+        f.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(f, () => vm.LoadAsync(jobId));
         if (f.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
             _ = ReloadAndAnnounceAsync(schedulesVm, vm.CreatedCount == 1
                 ? "1 schedule copy created."
@@ -113,10 +107,7 @@ public partial class SchedulesView : UserControl
     private void ShowEditor(ScheduleEditorViewModel vm, Func<Task> loader)
     {
         var f = new ScheduleEditorWindow(vm) { Owner = Window.GetWindow(this) };
-        f.Loaded += async (_, _) =>
-        {
-            try { await loader(); } catch { /* ignore */ }
-        };
+        f.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(f, loader);
         // Unlike bulk edit and copy, a saved single edit reloads the list without a status
         // message.
         if (f.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)

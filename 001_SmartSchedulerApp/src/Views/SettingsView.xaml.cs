@@ -55,10 +55,7 @@ public partial class SettingsView : UserControl
     {
         var dialogVm = App.Services.GetRequiredService<SqlServerDialogViewModel>();
         var dialog = new SqlServerDialog(dialogVm) { Owner = Window.GetWindow(this) };
-        dialog.Loaded += async (_, _) =>
-        {
-            try { await loader(dialogVm); } catch { /* ignore */ }
-        };
+        dialog.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(dialog, () => loader(dialogVm));
         // The result of ShowDialog is ignored, so the SQL server list is refreshed even after a
         // cancel.
         dialog.ShowDialog();
@@ -80,13 +77,19 @@ public partial class SettingsView : UserControl
     }
 
     /// <summary>
-    /// This is the only dialog here whose data loads before it opens. Because the method is async
-    /// void, an exception from InitializeAsync is not caught here.
+    /// This is the only dialog here whose data loads before it opens. The method is async void, so
+    /// an exception from InitializeAsync is caught here and shown instead of the dialog.
     /// </summary>
     private async void OpenEditDbDialog()
     {
         var vm = App.Services.GetRequiredService<EditDbConnectionViewModel>();
-        await vm.InitializeAsync();
+        try { await vm.InitializeAsync(); }
+        catch (Exception ex)
+        {
+            ErrorDetailsDialog.Show(Window.GetWindow(this), "Database connection",
+                "The connection settings could not be read, so the window did not open.", ex.ToString());
+            return;
+        }
         var dialog = new EditDbConnectionDialog(vm);
         dialog.Owner = Window.GetWindow(this);
         dialog.ShowDialog();
