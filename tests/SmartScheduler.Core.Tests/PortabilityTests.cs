@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Data.Entities;
+using SmartScheduler.Core.Data.Enums;
 using SmartScheduler.Core.Portability;
 using SmartScheduler.Core.Ssp;
 
@@ -48,6 +49,29 @@ public sealed class PortabilityTests : IClassFixture<SqlServerStandInFixture>
             imported.Select(s => s.Name).Order(StringComparer.OrdinalIgnoreCase));
         Assert.Equal(keptPath, imported.First().BackupPath);
         Assert.Equal(0, report.SspCredentialsMissing);
+    }
+
+    [Fact]
+    public async Task Import_keeps_upload_folder_and_rotation_settings_on_a_machine_with_repeated_names()
+    {
+        await using var source = await CoreHost.StartAsync(_sql, startHost: false);
+        await using var target = await CoreHost.StartAsync(_sql, startHost: false);
+        await source.AddScheduleAsync("Exports", s => (s.JobKind, s.SourceFolderPath, s.FilePattern, s.DeleteAfterUpload) =
+            (JobKind.UploadFolder, "/exports", "*.csv", true));
+        await source.AddScheduleAsync("Weekly", s => (s.OverwriteWeekly, s.OverwriteRetentionDays, s.SqlCompressionMode) = (true, 5, "ZSTD_LOW"));
+        await target.AddScheduleAsync("Other");
+        await target.AddScheduleAsync("other");
+        var file = Path.Combine(source.Folder, "schedules.json");
+
+        await source.InScopeAsync<SchedulesPortabilityService>(p => p.ExportToFileAsync(file));
+        await target.InScopeAsync<SchedulesPortabilityService, ImportReport>(async p =>
+            await p.ApplyAsync((await p.InspectFileAsync(file)).Bundle, ImportConflictMode.Skip, applySmtp: false));
+
+        var imported = (await SchedulesAsync(target)).ToDictionary(s => s.Name);
+        Assert.Equal((JobKind.UploadFolder, "/exports", "*.csv", true), (imported["Exports"].JobKind,
+            imported["Exports"].SourceFolderPath, imported["Exports"].FilePattern, imported["Exports"].DeleteAfterUpload));
+        Assert.Equal((true, 5, "ZSTD_LOW"), (imported["Weekly"].OverwriteWeekly, imported["Weekly"].OverwriteRetentionDays,
+            imported["Weekly"].SqlCompressionMode));
     }
 
     [Fact]

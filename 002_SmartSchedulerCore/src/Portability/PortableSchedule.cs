@@ -33,6 +33,14 @@ public class PortableSchedule
     public bool UseCompression { get; set; } = true;
     public CompressionType CompressionType { get; set; }
     public bool DeleteBakAfterZip { get; set; }
+    public string? SqlCompressionMode { get; set; }
+    public bool OverwriteWeekly { get; set; }
+    public int OverwriteRetentionDays { get; set; } = 3;
+
+    public string? SourceFolderPath { get; set; }
+    public string? FilePattern { get; set; }
+    public bool DeleteAfterUpload { get; set; }
+    public bool ReplaceSameNameOnUpload { get; set; }
 
     public ScheduleType ScheduleType { get; set; }
     public DaysOfWeekFlags DaysOfWeek { get; set; }

@@ -23,4 +23,5 @@ public class PortableSmtpSettings
     public string? TargetName { get; set; }
     public string? Recipients { get; set; }
     public bool IsEnabled { get; set; } = true;
+    public bool UseCustomSmtp { get; set; }
 }

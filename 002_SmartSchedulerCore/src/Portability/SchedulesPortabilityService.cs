@@ -94,6 +94,13 @@ public class SchedulesPortabilityService
         VerifyBackupAfterCreation = s.VerifyBackupAfterCreation,
         CompressionType = s.CompressionType,
         DeleteBakAfterZip = s.DeleteBakAfterZip,
+        SqlCompressionMode = s.SqlCompressionMode,
+        OverwriteWeekly = s.OverwriteWeekly,
+        OverwriteRetentionDays = s.OverwriteRetentionDays,
+        SourceFolderPath = s.SourceFolderPath,
+        FilePattern = s.FilePattern,
+        DeleteAfterUpload = s.DeleteAfterUpload,
+        ReplaceSameNameOnUpload = s.ReplaceSameNameOnUpload,
         ScheduleType = s.ScheduleType,
         DaysOfWeek = s.DaysOfWeek,
         IsDaily = s.IsDaily,
@@ -125,7 +132,8 @@ public class SchedulesPortabilityService
         FromName = n.FromName,
         Domain = n.Domain,
         TargetName = n.TargetName,
-        Recipients = n.Recipients
+        Recipients = n.Recipients,
+        UseCustomSmtp = n.UseCustomSmtp
         // Password is deliberately not included.
     };
 
@@ -177,12 +185,13 @@ public class SchedulesPortabilityService
         var smtpApplied = false;
 
         // The entities are tracked so that Overwrite edits are saved. Names are matched
-        // case-insensitively, so "Nightly" clashes with "nightly".
-        var existing = await _db.Schedules.ToDictionaryAsync(s => s.Name, StringComparer.OrdinalIgnoreCase, ct);
-        var sspByName = await _db.SspCredentials
-            .AsNoTracking()
-            .Where(c => c.IsActive)
-            .ToDictionaryAsync(c => c.Name, StringComparer.OrdinalIgnoreCase, ct);
+        // case-insensitively, so "Nightly" clashes with "nightly". Names are not unique here, so
+        // of a repeated name the first row is the one matched.
+        var existing = new Dictionary<string, Schedule>(StringComparer.OrdinalIgnoreCase);
+        foreach (var s in await _db.Schedules.ToListAsync(ct)) existing.TryAdd(s.Name, s);
+        var sspByName = new Dictionary<string, SspCredential>(StringComparer.OrdinalIgnoreCase);
+        foreach (var c in await _db.SspCredentials.AsNoTracking().Where(c => c.IsActive).ToListAsync(ct))
+            sspByName.TryAdd(c.Name, c);
 
         // These are tracked, and connections created during this import are appended so later
         // records can reuse them.
@@ -280,6 +289,7 @@ public class SchedulesPortabilityService
                     Domain = smtp.Domain,
                     TargetName = smtp.TargetName,
                     Recipients = smtp.Recipients,
+                    UseCustomSmtp = smtp.UseCustomSmtp,
                     CreatedAt = MalaysiaTime.Now
                 });
             }
@@ -295,6 +305,7 @@ public class SchedulesPortabilityService
                 current.Domain = smtp.Domain;
                 current.TargetName = smtp.TargetName;
                 current.Recipients = smtp.Recipients;
+                current.UseCustomSmtp = smtp.UseCustomSmtp;
                 current.UpdatedAt = MalaysiaTime.Now;
                 current.UpdatedBy = "import:" + Environment.UserName;
                 // Deliberately leaves the stored password alone — if this admin already set up
@@ -398,6 +409,13 @@ public class SchedulesPortabilityService
         s.VerifyBackupAfterCreation = p.VerifyBackupAfterCreation;
         s.CompressionType = p.CompressionType;
         s.DeleteBakAfterZip = p.DeleteBakAfterZip;
+        s.SqlCompressionMode = p.SqlCompressionMode;
+        s.OverwriteWeekly = p.OverwriteWeekly;
+        s.OverwriteRetentionDays = p.OverwriteRetentionDays;
+        s.SourceFolderPath = p.SourceFolderPath;
+        s.FilePattern = p.FilePattern;
+        s.DeleteAfterUpload = p.DeleteAfterUpload;
+        s.ReplaceSameNameOnUpload = p.ReplaceSameNameOnUpload;
         s.ScheduleType = p.ScheduleType;
         s.DaysOfWeek = p.DaysOfWeek;
         s.IsDaily = p.IsDaily;
