@@ -64,7 +64,7 @@ public sealed class PortabilityTests : IClassFixture<SqlServerStandInFixture>
         var file = Path.Combine(source.Folder, "schedules.json");
 
         await source.InScopeAsync<SchedulesPortabilityService>(p => p.ExportToFileAsync(file));
-        await target.InScopeAsync<SchedulesPortabilityService, ImportReport>(async p =>
+        await target.InScopeAsync<SchedulesPortabilityService>(async p =>
             await p.ApplyAsync((await p.InspectFileAsync(file)).Bundle, ImportConflictMode.Skip, applySmtp: false));
 
         var imported = (await SchedulesAsync(target)).ToDictionary(s => s.Name);
