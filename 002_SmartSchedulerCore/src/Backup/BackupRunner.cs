@@ -54,13 +54,10 @@ public class BackupRunner
 
         try
         {
-            // Intentionally NOT the long Reporting command timeout. BACKUP DATABASE on
-            // a large database easily runs past 300s, and those two numbers must not be
-            // conflated — see BackupOptions.CommandTimeoutSeconds.
             await using var conn = new SqlConnection(connectionString);
             await conn.OpenAsync(ct);
 
-            // Reporting.OutputFolder can be a fresh Backup/yearMM/jobName/yyyyMMdd
+            // The target folder can be a fresh Backup/yearMM/jobName/yyyyMMdd
             // path that doesn't exist yet; BACKUP DATABASE fails outright (it never
             // creates missing directories) with:
             // "Operating system error 3(The system cannot find the path specified.)".

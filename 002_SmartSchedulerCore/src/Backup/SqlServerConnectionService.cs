@@ -302,7 +302,7 @@ public class SqlServerConnectionService
             ServerName = server.Trim(),
             UseWindowsAuth = useWindowsAuth,
             Username = useWindowsAuth ? null : username?.Trim(),
-            PasswordProtected = useWindowsAuth || string.IsNullOrEmpty(password) ? null : DataProtection.Protect(password!),
+            PasswordProtected = useWindowsAuth || string.IsNullOrEmpty(password) ? null : DataProtection.Protect(password),
             LastTestedAt = MalaysiaTime.Now,
             LastTestSuccess = true
         };

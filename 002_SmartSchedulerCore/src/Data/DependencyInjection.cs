@@ -41,7 +41,7 @@ public static class DependencyInjection
 
         // Backup options.
         if (configuration is not null)
-            services.Configure<BackupOptions>(configuration.GetSection("Backup"));
+            services.Configure<BackupOptions>(configuration.GetSection(BackupOptions.SectionName));
         // Configure actions run in registration order, so this one runs after the "Backup" section
         // binding and the passed connection string always wins over any value in configuration.
         services.Configure<BackupOptions>(opts =>

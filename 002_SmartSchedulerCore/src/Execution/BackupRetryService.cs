@@ -136,7 +136,7 @@ public class BackupRetryService
             log.UploadStatus = UploadStatus.Success;
             log.SspFileId = result.FileEntryHash;
             // A weekday copy error from the original run survives a successful upload: status
-            // becomes PartialSuccess and that error stays in ErrorMessage.
+            // becomes SuccessWithError and that error stays in ErrorMessage.
             log.Status = string.IsNullOrEmpty(log.WeekdayCopyError) ? ExecutionStatus.Success : ExecutionStatus.SuccessWithError;
             log.FailureStage = string.IsNullOrEmpty(log.WeekdayCopyError) ? null : ExecutionFailureStage.WeekdayCopy;
             log.ErrorMessage = log.WeekdayCopyError;

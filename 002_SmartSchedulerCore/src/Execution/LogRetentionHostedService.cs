@@ -28,8 +28,8 @@ public class LogRetentionHostedService : BackgroundService
                 // across the six-hour wait.
                 using var scope = _scopes.CreateScope();
                 var retention = scope.ServiceProvider.GetRequiredService<LogRetentionService>();
-                var n = await retention.RunIfDueAsync(stoppingToken);
-                if (n > 0) _logger.LogInformation("LogRetentionHostedService deleted {Count} rows.", n);
+                var deleted = await retention.RunIfDueAsync(stoppingToken);
+                if (deleted > 0) _logger.LogInformation("LogRetentionHostedService deleted {Count} rows.", deleted);
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex) { _logger.LogWarning(ex, "LogRetentionHostedService tick failed — will retry next cycle."); }

@@ -41,8 +41,8 @@ public class LogRetentionService
                      || s.SettingKey == KeyLastCleanupAt)
             .ToListAsync(ct);
 
-        int?      days     = null;
-        DateTime? lastUtc  = null;
+        int?      days          = null;
+        DateTime? lastCleanupAt = null;
 
         var daysRow = rows.FirstOrDefault(r => r.SettingKey == KeyRetentionDays);
         // Non-numeric, zero or negative values leave days null.
@@ -59,10 +59,10 @@ public class LogRetentionService
         {
             // We store ISO 8601 / round-trip 'O' format, which
             // DateTime.TryParse reads back.
-            lastUtc = parsedLast;
+            lastCleanupAt = parsedLast;
         }
 
-        return new LogRetentionSettings(days, lastUtc);
+        return new LogRetentionSettings(days, lastCleanupAt);
     }
 
     public async Task SaveRetentionDaysAsync(int? days, CancellationToken ct = default)
@@ -106,7 +106,7 @@ public class LogRetentionService
             return 0;
 
         // Cutoff is computed against MalaysiaTime.Now because ExecutionLog.StartedAt
-        // is now stored in MYT — comparing against UTC would delete rows up to
+        // is stored in MYT — comparing against UTC would delete rows up to
         // eight hours earlier than the admin expects.
         var cutoff = MalaysiaTime.Now.AddDays(-settings.RetentionDays!.Value);
 
@@ -156,7 +156,7 @@ public class LogRetentionService
     /// <summary>
     /// Stores the value in round-trip "o" format, which LoadAsync parses back.
     /// </summary>
-    private async Task UpsertLastCleanupAsync(DateTime utc, CancellationToken ct)
+    private async Task UpsertLastCleanupAsync(DateTime cleanedAt, CancellationToken ct)
     {
         var existing = await _db.AppSettings
             .FirstOrDefaultAsync(s => s.SettingKey == KeyLastCleanupAt, ct);
@@ -166,7 +166,7 @@ public class LogRetentionService
             _db.AppSettings.Add(new AppSetting
             {
                 SettingKey   = KeyLastCleanupAt,
-                SettingValue = utc.ToString("o"),
+                SettingValue = cleanedAt.ToString("o"),
                 Description  = "Timestamp of the last successful LogRetentionService cleanup (UTC ISO 8601).",
                 UpdatedAt    = MalaysiaTime.Now,
                 UpdatedBy    = Environment.UserName,
@@ -174,7 +174,7 @@ public class LogRetentionService
         }
         else
         {
-            existing.SettingValue = utc.ToString("o");
+            existing.SettingValue = cleanedAt.ToString("o");
             existing.UpdatedAt    = MalaysiaTime.Now;
             existing.UpdatedBy    = Environment.UserName;
         }

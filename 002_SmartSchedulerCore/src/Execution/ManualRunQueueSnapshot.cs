@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace SmartScheduler.Core.Execution;
 
 /// <summary>
-/// 手动任务执行队列的状态快照：进度、运行状态、当前任务和失败记录
+/// Snapshot of the manual run queue: progress, running state, current job and failures.
 /// </summary>
 public sealed record ManualRunQueueSnapshot(int BatchId, bool IsRunning, bool IsStopping, bool WasStopped,
     int Total, int Done, int Succeeded, int Failed, int Dropped, int Waiting,

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace SmartScheduler.Core.Migration;
 
 /// <summary>
-/// Parses a legacy SQLJob.Job_Function into a structured backup recipe.
+/// Parses a legacy master.dbo.ScheduleTime.JobFunction into a structured backup recipe.
 ///
 /// Legacy offline job functions are straightforward BACKUP DATABASE statements:
 /// BACKUP DATABASE [db] TO DISK = N'path' [WITH FORMAT, NAME = N'...', ...].

@@ -170,12 +170,12 @@ public class MigrationService
             for (int i = 0; i < oldLogs.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                var o = oldLogs[i];
+                var oldLog = oldLogs[i];
 
                 int? newJobId = null;
                 // A row with no code, or a code with no imported task, is still copied, with JobId
                 // null, and is counted as an orphan.
-                if (!string.IsNullOrEmpty(o.JobCode) && existingMap.TryGetValue(o.JobCode, out var map))
+                if (!string.IsNullOrEmpty(oldLog.JobCode) && existingMap.TryGetValue(oldLog.JobCode, out var map))
                     newJobId = map.NewJobId;
                 else
                     orphanLogs++;
@@ -183,7 +183,7 @@ public class MigrationService
                 // A history row that exists more than once in the old table
                 // (two tasks backing up the same database) is still a real,
                 // separate run, so it is copied once for each one that exists.
-                if (ConsumeExistingLog(existingLogCounts, LegacyLogKey.From(o)))
+                if (ConsumeExistingLog(existingLogCounts, LegacyLogKey.From(oldLog)))
                 {
                     logsSkipped++;
                     continue;
@@ -192,9 +192,9 @@ public class MigrationService
                 _db.ExecutionLogs.Add(new ExecutionLog
                 {
                     JobId = newJobId,
-                    LegacyJobCode = o.JobCode,
-                    DatabaseName = o.DBName,
-                    StartedAt = o.LastRunDate ?? DateTime.MinValue,
+                    LegacyJobCode = oldLog.JobCode,
+                    DatabaseName = oldLog.DBName,
+                    StartedAt = oldLog.LastRunDate ?? DateTime.MinValue,
                     Status = ExecutionStatus.Success,
                     IsLegacy = true
                 });
@@ -284,20 +284,20 @@ public class MigrationService
     // column on the old side cannot silently change the result.
     // ------------------------------------------------------------------
     private static async Task<List<OldScheduleTimeRow>> ReadOldSchedulesAsync(
-        string conn, CancellationToken ct)
+        string connectionString, CancellationToken ct)
     {
         var rows = new List<OldScheduleTimeRow>();
         // Each read opens its own connection, closed when the method returns. The 60 second
         // timeout applies per query.
-        await using var c = new SqlConnection(conn);
-        await c.OpenAsync(ct);
+        await using var connection = new SqlConnection(connectionString);
+        await connection.OpenAsync(ct);
 
         await using var cmd = new SqlCommand(@"
 SELECT JobCode, JobFunction, Mon, Tue, Wed, Thu, Fri, Sat, Sun,
        IsDaily, IsEveryHour, FixTime, EveryHour, DBName, JobDesc,
        LastRunDate, ZipDB, SevenzipDB, BackupFileName, DelBackupFile,
        SplitBackupFile, BackupinSameFile, Backuptimestamp
-FROM master.dbo.ScheduleTime;", c)
+FROM master.dbo.ScheduleTime;", connection)
         {
             CommandTimeout = 60
         };
@@ -336,14 +336,14 @@ FROM master.dbo.ScheduleTime;", c)
     }
 
     private static async Task<List<OldScheduleLogRow>> ReadOldLogsAsync(
-        string conn, CancellationToken ct)
+        string connectionString, CancellationToken ct)
     {
         var rows = new List<OldScheduleLogRow>();
-        await using var c = new SqlConnection(conn);
-        await c.OpenAsync(ct);
+        await using var connection = new SqlConnection(connectionString);
+        await connection.OpenAsync(ct);
 
         await using var cmd = new SqlCommand(
-            "SELECT DBName, JobCode, LastRunDate FROM master.dbo.ScheduleLog;", c)
+            "SELECT DBName, JobCode, LastRunDate FROM master.dbo.ScheduleLog;", connection)
         {
             CommandTimeout = 60
         };

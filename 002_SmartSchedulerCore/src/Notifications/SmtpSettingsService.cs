@@ -79,7 +79,7 @@ public class SmtpSettingsService
             // treats an empty password as "clear".
             string pwPlain = "";
             if (!string.IsNullOrEmpty(entity.PasswordEncrypted)
-                && DataProtection.TryUnprotect(entity.PasswordEncrypted!, out var pw))
+                && DataProtection.TryUnprotect(entity.PasswordEncrypted, out var pw))
             {
                 pwPlain = pw;
             }

@@ -6,6 +6,7 @@ using SmartScheduler.Core.Backup;
 using SmartScheduler.Core.Data;
 using SmartScheduler.Core.Data.Entities;
 using SmartScheduler.Core.Data.Enums;
+using SmartScheduler.Core.Notifications;
 using SmartScheduler.Core.Time;
 
 namespace SmartScheduler.Core.Portability;
@@ -63,7 +64,7 @@ public class SchedulesPortabilityService
         // SmtpSettings.
         var smtp = await _db.NotificationSettings
             .AsNoTracking()
-            .FirstOrDefaultAsync(n => n.Provider == "SMTP", ct);
+            .FirstOrDefaultAsync(n => n.Provider == SmtpSettingsService.SmtpProvider, ct);
 
         return new PortabilityBundle
         {

@@ -165,14 +165,11 @@ public static class ScheduleBulkUpdater
                 "Only database backup schedules can be edited together. Untick these schedules first:\n\n" +
                 ListNames(foreign.Select(s => s.Name)));
 
-        string? sspProblem = null;
         var ssp = update.SspUpload;
         // The connection is looked up only when upload is on and a connection is chosen.
         if (ssp != null && ssp.UploadToSsp && ssp.SspCredentialId is int credentialId &&
             !await db.SspCredentials.AnyAsync(c => c.CredentialId == credentialId, ct))
-            sspProblem = "The chosen SSP connection no longer exists. Pick another one.";
-        if (sspProblem != null)
-            return ScheduleBulkUpdateResult.Fail(sspProblem);
+            return ScheduleBulkUpdateResult.Fail("The chosen SSP connection no longer exists. Pick another one.");
 
         // Selected schedules are excluded so each appears only once in the comparison list, as its
         // edited, tracked instance. Read before Apply, so a cancel or a failed query leaves the

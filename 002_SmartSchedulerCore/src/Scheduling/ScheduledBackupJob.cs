@@ -78,10 +78,10 @@ public class ScheduledBackupJob : IJob
         var executor = scope.ServiceProvider.GetRequiredService<BackupJobExecutor>();
         // The due time is passed only when the slot's own weekday is ticked. A run admitted by
         // today's weekday alone gets null.
-        DateTime? run = ShouldRunToday(schedule.DaysOfWeek, schedule.IsDaily, slotDay)
+        DateTime? dueAt = ShouldRunToday(schedule.DaysOfWeek, schedule.IsDaily, slotDay)
             ? DueAt(schedule, context.Trigger, now)
             : null;
-        var result = await executor.ExecuteAsync(jobId, context.CancellationToken, null, run);
+        var result = await executor.ExecuteAsync(jobId, context.CancellationToken, null, dueAt);
         if (!result.Success)
             _logger.LogError("JobId={JobId} failed: {Error}", jobId, result.ErrorMessage);
     }

@@ -406,7 +406,7 @@ public class SchedulerHost : IHostedService, IAsyncDisposable
     private static IJobDetail BuildJobDetail(Schedule schedule) =>
         JobBuilder.Create<ScheduledBackupJob>()
             .WithIdentity($"job-{schedule.JobId}", Group)
-            .UsingJobData("JobId", schedule.JobId)   // the job looks the rest up from the DB at fire time
+            .UsingJobData(ScheduledBackupJob.JobIdKey, schedule.JobId)   // the job looks the rest up from the DB at fire time
             .Build();
 
     /// <summary>
@@ -464,7 +464,7 @@ public class SchedulerHost : IHostedService, IAsyncDisposable
         // SpecifyKind Unspecified lets the +08:00 offset apply whatever the Kind, without the
         // constructor rejecting it. Example: LastRunAt 10:00 with 6 hours gives 16:00 +08:00,
         // which is 08:00 UTC.
-        return new DateTimeOffset(DateTime.SpecifyKind(next, DateTimeKind.Unspecified), TimeSpan.FromHours(8)).ToUniversalTime();
+        return new DateTimeOffset(DateTime.SpecifyKind(next, DateTimeKind.Unspecified), MalaysiaTime.Offset).ToUniversalTime();
     }
 
     /// <summary>

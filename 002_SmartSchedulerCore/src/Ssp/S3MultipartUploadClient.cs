@@ -48,7 +48,7 @@ public class S3MultipartUploadClient
     public async Task<S3MultipartUploadResult> UploadAsync(
         string localFile,
         string backendId,
-        string extensionOrScope,
+        string uploadType,
         string? remoteFileName,
         string? duplicateStrategy,
         int? parentFolderId,
@@ -69,7 +69,7 @@ public class S3MultipartUploadClient
             await using var file = File.OpenRead(localFile);
             size = file.Length;
             var created = await PostAsync<CreateResponse>("api/v1/s3/multipart/create",
-                new { filename = name, mime = Mime, size, extension, backendId, uploadType = extensionOrScope, parentId = parentFolderId }, ct);
+                new { filename = name, mime = Mime, size, extension, backendId, uploadType, parentId = parentFolderId }, ct);
             (key, uploadId) = (created.Key, created.UploadId);
 
             int partCount = (int)Math.Max(1, (size + PartSize - 1) / PartSize);
@@ -95,7 +95,7 @@ public class S3MultipartUploadClient
             {
                 await PostAsync<object>("api/v1/s3/multipart/complete", new { key, uploadId, parts }, ct);
                 var entry = (await PostAsync<SspFileEntryResponse>("api/v1/s3/entries",
-                    new { key, filename = name, size, extension, mime = Mime, backendId, uploadType = extensionOrScope, parentId = parentFolderId, duplicateStrategy }, ct)).FileEntry;
+                    new { key, filename = name, size, extension, mime = Mime, backendId, uploadType, parentId = parentFolderId, duplicateStrategy }, ct)).FileEntry;
                 if (entry is null) return Failed("FileEntry missing in response");
                 return new S3MultipartUploadResult(true, null, false, entry.Id, entry.FileName, entry.Hash, sent, entry.FileSize, watch.Elapsed);
             }

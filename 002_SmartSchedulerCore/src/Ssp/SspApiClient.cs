@@ -203,7 +203,7 @@ namespace SmartScheduler.Core.Ssp
             // exception instead.
             var parsed = await res.Content.ReadFromJsonAsync<T>(JsonOpts, ct);
             if (parsed is null)
-                throw new SspApiException($"Response body was empty or unparseable", res.StatusCode, null);
+                throw new SspApiException("Response body was empty or unparseable", res.StatusCode, null);
             return parsed;
         }
 

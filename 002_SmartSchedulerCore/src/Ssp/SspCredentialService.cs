@@ -44,7 +44,7 @@ public class SspCredentialService
             // Token name defaults to one per machine.
             string tokenName = string.IsNullOrWhiteSpace(req.TokenName)
                 ? "SmartScheduler-" + Environment.MachineName
-                : req.TokenName!;
+                : req.TokenName;
 
             // Login uses an anonymous client; no bearer token yet.
             var client = _clients.Create(req.SspBaseUrl, accessToken: null);

@@ -188,7 +188,7 @@ namespace SmartScheduler.Core.Ssp
                             FileSizeBytes:   stored.Value,
                             ErrorMessage:    $"Upload verification failed: SSP stored {stored.Value:N0} bytes but the local file " +
                                              $"is {local:N0} bytes. The uploaded file is likely incomplete — local copy kept. " +
-                                             $"This usually means the SSP server hit a size, quota, or disk limit.");
+                                             "This usually means the SSP server hit a size, quota, or disk limit.");
                     }
                     _logger.LogInformation(
                         "SSP size verification OK for {File}: {Bytes} bytes match.",
@@ -250,7 +250,7 @@ namespace SmartScheduler.Core.Ssp
             var result = await mp.UploadAsync(
                 localFile:         filePath,
                 backendId:         backend.Id,
-                extensionOrScope:  "ssp",
+                uploadType:        "ssp",
                 remoteFileName:    remoteFileName,
                 duplicateStrategy: duplicateStrategy,
                 parentFolderId:    parentFolderId,

@@ -14,7 +14,7 @@ public class UploadProgressTracker
     /// removes it, so IsLive remains true for as long as any one of the three slots still has an
     /// entry.
     /// </summary>
-    private readonly ConcurrentDictionary<long, UploadProgress> _live = new();
+    private readonly ConcurrentDictionary<long, UploadProgress> _liveUpload = new();
     private readonly ConcurrentDictionary<long, UploadProgress> _liveZip = new();
     private readonly ConcurrentDictionary<long, UploadProgress> _liveBackup = new();
 
@@ -24,7 +24,7 @@ public class UploadProgressTracker
     {
         // One timestamp serves both fields, so on the first report At and StartedAt are equal.
         var now = DateTime.UtcNow;
-        _live.AddOrUpdate(
+        _liveUpload.AddOrUpdate(
             logId,
             _ => new UploadProgress(uploaded, total, now, now),
             (_, previous) =>
@@ -40,7 +40,7 @@ public class UploadProgressTracker
     }
 
     public UploadProgress? Get(long logId) =>
-        _live.TryGetValue(logId, out var p) ? p : null;
+        _liveUpload.TryGetValue(logId, out var p) ? p : null;
 
     /// <summary>
     /// Zip compression progress per SchedulerLog id, stored as done/total.
@@ -71,11 +71,11 @@ public class UploadProgressTracker
         _liveBackup.TryGetValue(logId, out var p) ? p : null;
 
     public bool IsLive(long logId) =>
-        _live.ContainsKey(logId) || _liveZip.ContainsKey(logId) || _liveBackup.ContainsKey(logId);
+        _liveUpload.ContainsKey(logId) || _liveZip.ContainsKey(logId) || _liveBackup.ContainsKey(logId);
 
     public void Clear(long logId)
     {
-        _live.TryRemove(logId, out _);
+        _liveUpload.TryRemove(logId, out _);
         _liveZip.TryRemove(logId, out _);
         _liveBackup.TryRemove(logId, out _);
     }
@@ -108,12 +108,12 @@ public class UploadProgressTracker
             }
             return FormatBytes(progress.Uploaded) + " uploaded";
         }
-        // Outside InProgress this shows the enum name; a null status gives null.
+        // Outside Uploading this shows the enum name; a null status gives null.
         return status?.ToString();
     }
 
     /// <summary>
-    /// Percent uploaded 0–100 for the FTP progress bar; 0 when Total is 0 (unknown).
+    /// Percent uploaded 0–100 for the SSP upload progress bar; 0 when Total is 0 (unknown).
     /// </summary>
     public static double GetPercent(UploadProgress? progress)
     {

@@ -7,7 +7,7 @@ public class ExecutionLog
 {
     public long LogId { get; set; }
 
-    // New FK; nullable so legacy migrated rows can have it null
+    // Nullable so legacy migrated rows can have it null
     public int? JobId { get; set; }
 
     // Legacy reference preserved during migration (SS_JOB_CODE -> JobId map)
@@ -54,7 +54,7 @@ public class ExecutionLog
 
     /// <summary>
     /// One row per file this run produced (the .bak, each compressed variant).
-    /// Empty for pre-Phase-2 logs and SQL-type runs that only report rollup
+    /// Empty for logs written before artifacts were recorded and SQL-type runs that only report rollup
     /// counters — the page falls back to those fields then.
     /// </summary>
     public ICollection<BackupArtifact> Artifacts { get; set; } = new List<BackupArtifact>();

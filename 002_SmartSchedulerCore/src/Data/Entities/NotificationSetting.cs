@@ -28,7 +28,7 @@ public class NotificationSetting
     /// <summary>SMTP auth username.  Null for API providers.</summary>
     public string? Username { get; set; }
 
-    /// <summary>AES-encrypted SMTP password or API key.  Never stored in plaintext.</summary>
+    /// <summary>DPAPI-encrypted SMTP password or API key.  Never stored in plaintext.</summary>
     public string? PasswordEncrypted { get; set; }
 
     /// <summary>Envelope or display From address.  Null falls back to the top-level OpsAlert email.</summary>

@@ -63,7 +63,7 @@ public class Schedule
     /// that cost.
     /// </summary>
     public bool VerifyBackupAfterCreation { get; set; }
-    /// <summary>NONE | ZIP | RAR.</summary>
+    /// <summary>null (default COMPRESSION) | ZSTD_LOW | ZSTD_MEDIUM | ZSTD_HIGH.</summary>
     public string? SqlCompressionMode { get; set; }
 
     public ScheduleType ScheduleType { get; set; }
@@ -81,15 +81,12 @@ public class Schedule
     public DaysOfWeekFlags DailyCopyDays { get; set; } // which days produce a weekday copy of a daily job
 
     /// <summary>
-    /// Fixed wall-clock time of day (Schedule type = FixedDailyAtTime). Independent
+    /// Fixed wall-clock time of day (Schedule type = FixedTime). Independent
     /// of when the row was created — anyone can set "always run at 02:30" regardless
     /// of the timezone in which the row entry was saved.
     /// </summary>
     public TimeOnly? FixedTime { get; set; }
 
-    // Cron and FileVariants trigger keys are retained because dormant/older job
-    // payloads already reference them. Setup no longer creates new rows for
-    // either; unsupported types fail schedule activation instead of running.
     public decimal? IntervalHours { get; set; }
 
     public bool UploadToSsp { get; set; }

@@ -20,6 +20,6 @@ public class SqlServerConnection
     public string? LastErrorMessage { get; set; }
     public DateTime CreatedAt { get; set; }
 
-    // Schedules that name this connection explicitly; SET NULL on connection delete
+    // Schedules that name this connection explicitly; a connection in use cannot be deleted
     public ICollection<Schedule> Schedules { get; set; } = new List<Schedule>();
 }

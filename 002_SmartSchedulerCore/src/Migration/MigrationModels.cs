@@ -1,6 +1,6 @@
 namespace SmartScheduler.Core.Migration;
 
-/// <summary>移行実行の概要（移行前チェック用）。</summary>
+/// <summary>Summary of a migration run, for the check before migrating.</summary>
 public record MigrationPreview(
     int OldScheduleCount,
     int OldLogCount,
@@ -9,11 +9,11 @@ public record MigrationPreview(
     int OrphanLogCount,
     List<string> Warnings)
 {
-    /// <summary>警告があるか。</summary>
+    /// <summary>Whether there are warnings.</summary>
     public bool HasWarnings => Warnings.Count > 0;
 }
 
-/// <summary>移行実行の結果。</summary>
+/// <summary>Result of a migration run.</summary>
 public record MigrationReport(
     bool Success,
     int SchedulesMigrated,
@@ -25,6 +25,6 @@ public record MigrationReport(
     List<string> Warnings,
     string? ErrorMessage = null)
 {
-    /// <summary>警告があるか。</summary>
+    /// <summary>Whether there are warnings.</summary>
     public bool HasWarnings => Warnings.Count > 0;
 }
