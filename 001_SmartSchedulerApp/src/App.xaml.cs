@@ -29,7 +29,7 @@ public partial class App : Application
     public IHost Host { get; private set; } = default!;
 
     /// <summary>
-    /// Set to true only when the user explicitly chooses "Exit" from the tray menu.
+    /// Set to true by RequestRealShutdown (the tray menu's Quit, or closing without a tray icon) and by Windows sign-out.
     /// Used by MainWindow to decide whether to honor a Close() call or hide to the tray.
     /// </summary>
     public bool IsRealShutdownRequested { get; private set; }

@@ -26,7 +26,7 @@ public sealed class AppThemeService
     /// </summary>
     private static readonly AppThemeChoice[] Themes =
     {
-        new("DefaultBlue", "Default Blue", "Light.Blue", "#1E66D0", "#FFFFFF"),
+        new(DefaultThemeKey, "Default Blue", "Light.Blue", "#1E66D0", "#FFFFFF"),
         new("Dark", "Dark", "Dark.Blue", "#3D8FE8", "#22262E"),
         new("SeasonalAccent", "Seasonal Accent", "Light.Orange", "#F7941D", "#FFFFFF"),
     };

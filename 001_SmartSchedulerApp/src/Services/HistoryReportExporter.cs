@@ -233,9 +233,9 @@ public sealed class HistoryReportExporter
         var pdfDocument = new Document();
         pdfDocument.Info.Title = "SmartScheduler History Report";
         pdfDocument.Info.Author = "SmartScheduler";
-        var styles = pdfDocument.Styles["Normal"]!;
-        styles.Font.Name = "Segoe UI";
-        styles.Font.Size = 7.5;
+        var normalStyle = pdfDocument.Styles["Normal"]!;
+        normalStyle.Font.Name = "Segoe UI";
+        normalStyle.Font.Size = 7.5;
 
         var section = pdfDocument.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;

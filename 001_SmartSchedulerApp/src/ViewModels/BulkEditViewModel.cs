@@ -356,8 +356,7 @@ public partial class BulkEditViewModel : ObservableObject
         // A schedule with no FixedTime keeps the dialog's current value, 02:00 today by default.
         if (s.FixedTime is { } ft)
         {
-            var d = DateTime.Today;
-            FixedTimeValue = d.Add(ft.ToTimeSpan());
+            FixedTimeValue = DateTime.Today.Add(ft.ToTimeSpan());
         }
         IntervalHours = s.IntervalHours ?? 6;
 

@@ -13,7 +13,7 @@ using SmartScheduler.Core.Scheduling;
 namespace SmartScheduler.App.ViewModels;
 
 /// <summary>
-/// Backs <c>CopyScheduleDialog</c>. Given one existing schedule, it lists the
+/// Backs <c>CopyScheduleWindow</c>. Given one existing schedule, it lists the
 /// databases on the same SQL Server and lets the user tick several — each tick
 /// becomes a new <see cref="Schedule"/> that is a copy of the source with
 /// <see cref="Schedule.DatabaseName"/> swapped.

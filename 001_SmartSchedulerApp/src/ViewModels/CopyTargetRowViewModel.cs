@@ -4,7 +4,7 @@ namespace SmartScheduler.App.ViewModels
 {
     /// <summary>
     /// View model for a single copy-target DB row inside
-    /// CopyScheduleDialog. Holds the user's check state plus pre-computed
+    /// CopyScheduleWindow. Holds the user's check state plus pre-computed
     /// display text so the XAML can bind without conditional converters.
     /// </summary>
     public partial class CopyTargetRowViewModel : ObservableObject

@@ -336,7 +336,7 @@ public partial class DashboardViewModel : ObservableObject
                 log.UploadProgressPercent = UploadProgressTracker.GetPercent(entry);
                 log.HasLiveUploadProgress = UploadProgressTracker.HasLiveProgress(entry, log.UploadStatus);
                 log.CanRetryUpload = BackupRetryService.CanRetry(log);
-                // Split display strings are refreshed in the same way as
+                // The zip and backup display strings are refreshed in the same way as
                 // UploadDisplayText above, from the tracker entry when one exists and
                 // from the DB byte columns otherwise.
                 log.ZipDisplayText = UploadProgressTracker.FormatZipDisplayText(_progressTracker.GetZip(log.LogId), log.ZipFileSizeBytes);

@@ -8,7 +8,7 @@ using SmartScheduler.Core.Licensing;
 namespace SmartScheduler.App.ViewModels;
 
 /// <summary>
-/// SmartScheduler V2 (2026.2 rebuild): the four primary pages — Dashboard, Schedules,
+/// SmartScheduler V2: the four primary pages — Dashboard, Schedules,
 /// History, Settings. Only mirrors the licence state; a muted banner shows licence and cover notices.
 /// </summary>
 public partial class MainWindowViewModel : ObservableObject

@@ -44,9 +44,9 @@ public partial class ScheduleEditorViewModel : ObservableObject
         var server = SelectedSqlServer;
         // A path starting with \\ is taken as a network path. Only then is the hint for a server
         // on another PC left out.
-        var isDefault = (BackupPath ?? "").TrimStart().StartsWith(@"\\", StringComparison.Ordinal);
+        var isUnc = (BackupPath ?? "").TrimStart().StartsWith(@"\\", StringComparison.Ordinal);
         RemoteServerHint = server is not null && !string.IsNullOrWhiteSpace(server.ServerName)
-            && !SqlServerNames.IsOnThisPc(server.ServerName) && !isDefault
+            && !SqlServerNames.IsOnThisPc(server.ServerName) && !isUnc
             ? $"{server.ServerName} is on another PC and saves the backup on that PC. Use a shared " +
               "folder such as \\\\PC\\Backup that this PC can also open."
             : "";
@@ -552,7 +552,7 @@ public partial class ScheduleEditorViewModel : ObservableObject
             // Upload-folder jobs always upload. For backups it is the user's choice.
             s.UploadToSsp = JobKind == JobKind.UploadFolder || UploadToSsp;
             s.SspCredentialId = s.UploadToSsp ? SelectedSspCredential?.CredentialId : null;
-            s.SspFolderPath = null;          // field removed — never leave a stale value on save
+            s.SspFolderPath = null;          // not set from the form — never leave a stale value on save
             s.DeleteLocalAfterUpload = JobKind == JobKind.BackupDatabase && DeleteLocalAfterUpload;
             s.OverwriteWeekly = JobKind == JobKind.BackupDatabase && OverwriteWeekly;
             // Retention is only validated when OverwriteWeekly is on. An unparseable value is

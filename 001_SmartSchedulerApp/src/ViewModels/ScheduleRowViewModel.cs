@@ -16,7 +16,7 @@ public partial class ScheduleRowViewModel(Schedule schedule, string defaultServe
     /// </summary>
     public Schedule Schedule { get; } = schedule;
 
-    /// <summary>Stored-procedure schedules show their connection's server name, or the connection id, or else the default server passed at construction; everything else shows nothing.</summary>
+    /// <summary>Database-backup schedules show their connection's server name, or the connection id, or else the default server passed at construction; everything else shows nothing.</summary>
     public string ServerDisplay { get; } =
         schedule.JobKind == JobKind.BackupDatabase
             ? schedule.SqlConnection?.ServerName ?? (schedule.SqlConnectionId.HasValue ? $"#{schedule.SqlConnectionId}" : defaultServerName)
@@ -29,7 +29,7 @@ public partial class ScheduleRowViewModel(Schedule schedule, string defaultServe
     public string ScheduleTypeDisplay { get; } = DescribeScheduleType(schedule.ScheduleType);
 
     /// <summary>Weekly schedules show their day list, or <c>"No days"</c> when none is set. Daily schedules show <c>"Every day"</c>; a daily
-    /// stored-procedure schedule that organizes copies by day and has copy days configured appends them, e.g. <c>"Every day (copies: Mon, Tue, Thu)"</c>.</summary>
+    /// database-backup schedule that organizes copies by day and has copy days configured appends them, e.g. <c>"Every day (copies: Mon, Tue, Thu)"</c>.</summary>
     public static string DescribeDays(Schedule s)
     {
         // The None check keeps DescribeDayList from ever producing an empty string for a weekly
@@ -54,13 +54,13 @@ public partial class ScheduleRowViewModel(Schedule schedule, string defaultServe
     private static readonly DaysOfWeekFlags[] WeekOrder =
         [DaysOfWeekFlags.Sun, DaysOfWeekFlags.Mon, DaysOfWeekFlags.Tue, DaysOfWeekFlags.Wed, DaysOfWeekFlags.Thu, DaysOfWeekFlags.Fri, DaysOfWeekFlags.Sat];
 
-    /// <summary>The whole week (127) and the weekdays (31) collapse to shorthand; anything else is the day list joined with <c>", "</c> in <see cref="WeekOrder"/> order.</summary>
+    /// <summary>The whole week (All) and the weekdays (Weekdays) collapse to shorthand; anything else is the day list joined with <c>", "</c> in <see cref="WeekOrder"/> order.</summary>
     private static string DescribeDayList(DaysOfWeekFlags days)
     {
-        // Masking with 127 ignores bits above the low seven, so extra high bits still match these
+        // Masking with All ignores bits above the low seven, so extra high bits still match these
         // shorthands.
-        if (((int)days & 127) == 127) return "Mon to Sun";
-        if (((int)days & 127) == 31) return "Mon to Fri";
+        if ((days & DaysOfWeekFlags.All) == DaysOfWeekFlags.All) return "Mon to Sun";
+        if ((days & DaysOfWeekFlags.All) == DaysOfWeekFlags.Weekdays) return "Mon to Fri";
         // The output follows WeekOrder (Sunday first), not the numeric flag order.
         return string.Join(", ", WeekOrder.Where(d => (days & d) != 0).Select(d => d.ToString()));
     }

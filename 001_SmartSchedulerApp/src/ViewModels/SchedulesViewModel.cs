@@ -555,7 +555,7 @@ namespace SmartScheduler.App.ViewModels
 
                 var result = await executor.ExecuteAsync(jobId, progress: progress);
 
-                // PartiallyCompleted is checked first so it gets its own message whatever Success
+                // SuccessWithError is checked first so it gets its own message whatever Success
                 // holds.
                 var outcome = result.Status == Core.Data.Enums.ExecutionStatus.SuccessWithError
                     ? $"JobId={jobId} partially completed: {result.ErrorMessage}"

@@ -509,7 +509,7 @@ public partial class SettingsViewModel : ObservableObject
         }
 
         // The 1 to 5 range is enforced even when the limit is being turned off.
-        if (MaxSimultaneousJobs is < 1 or > 5)
+        if (MaxSimultaneousJobs is < JobConcurrencyCoordinator.MinimumJobs or > JobConcurrencyCoordinator.MaximumJobs)
         {
             System.Windows.MessageBox.Show(
                 "Enter a maximum from 1 to 5 jobs.",
@@ -1400,7 +1400,7 @@ public partial class SettingsViewModel : ObservableObject
         }
     }
 
-    /// <summary>Raised when Add connection is clicked (popup dialog instead of inline form).</summary>
+    /// <summary>Raised when Add connection is clicked; the view opens the add-connection dialog.</summary>
     public Action? AddCredentialRequested { get; set; }
 
     private void ApplyLicense(LicenseInfo info)
@@ -1578,17 +1578,17 @@ public partial class SettingsViewModel : ObservableObject
             // asking the user for a decision.
             var (bundle, conflicts) = await svc.InspectFileAsync(dlg.FileName);
 
-            bool smtpMarker = bundle.SmtpSettings is not null;
+            bool hasSmtpSettings = bundle.SmtpSettings is not null;
             var info = $"File: {System.IO.Path.GetFileName(dlg.FileName)}\n" +
                        $"Exported: {bundle.ExportedAt:yyyy-MM-dd HH:mm}" +
                        (string.IsNullOrEmpty(bundle.SourceMachine) ? "" : $" on {bundle.SourceMachine}") + "\n" +
                        $"Schedules in file: {bundle.Schedules.Count}\n" +
                        $"Name conflicts with existing schedules: {conflicts.Count}\n" +
-                       $"SMTP settings: {(smtpMarker ? "included" : "not included")}\n";
+                       $"SMTP settings: {(hasSmtpSettings ? "included" : "not included")}\n";
 
             // Decide what to apply so the user has one final confirm.
             bool applySmtp = false;
-            if (smtpMarker)
+            if (hasSmtpSettings)
             {
                 var smtpChoice = System.Windows.MessageBox.Show(
                     info + "\nApply the SMTP settings from this file?\n" +
@@ -1970,7 +1970,7 @@ public partial class SettingsViewModel : ObservableObject
             // A stored threshold of zero or less means alerts are off. The box then shows 80 as a
             // starting value instead of 0.
             SspUsageAlertsEnabled = threshold > 0;
-            SspUsageThresholdPercent = (threshold > 0 ? threshold : 80).ToString();
+            SspUsageThresholdPercent = (threshold > 0 ? threshold : SspHealthAlertService.DefaultUsageThresholdPercent).ToString();
             _sspAlertSettingsLoaded = true;
             SetSspAlertSavedState(threshold);
         }
@@ -1994,7 +1994,7 @@ public partial class SettingsViewModel : ObservableObject
 
         // The range is checked only when alerts are on; turning them off saves 0 regardless of the
         // box text.
-        if (SspUsageAlertsEnabled && (!int.TryParse(SspUsageThresholdPercent?.Trim(), out var invalidPct) || invalidPct is < 1 or > 100))
+        if (SspUsageAlertsEnabled && (!int.TryParse(SspUsageThresholdPercent?.Trim(), out var enteredPercent) || enteredPercent is < 1 or > 100))
         {
             SspAlertSaveStatusText = "Enter a whole number from 1 to 100.";
             SspAlertSaveStatusColor = "#C0392B";
@@ -2014,7 +2014,7 @@ public partial class SettingsViewModel : ObservableObject
             _suppressSspAlertChangeTracking = true;
             // The box is rewritten with the normalized value under suppression. For example, "
             // 085" saves as 85 and then shows "85" without marking the card dirty.
-            SspUsageThresholdPercent = (storedPercent > 0 ? storedPercent : 80).ToString();
+            SspUsageThresholdPercent = (storedPercent > 0 ? storedPercent : SspHealthAlertService.DefaultUsageThresholdPercent).ToString();
             SetSspAlertSavedState(storedPercent);
             StatusText = storedPercent == 0
                 ? "SSP storage-usage alerts turned off."

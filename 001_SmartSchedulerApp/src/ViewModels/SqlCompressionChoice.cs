@@ -1,7 +1,7 @@
 namespace SmartScheduler.App.ViewModels;
 
 /// <summary>
-/// Representa una opción explícita para el campo Compress Database.
+/// One explicit choice for the Compress Database field.
 /// </summary>
 public sealed record SqlCompressionChoice(string Display, string? Value, bool IsEnabled)
 {

@@ -1,7 +1,7 @@
 namespace SmartScheduler.App.ViewModels;
 
 /// <summary>
-/// Representa una opción de instancia MSSQL disponible para consulta en Analytics SQL Server.
+/// One SQL Server instance offered as a choice in the server lists.
 /// </summary>
 public sealed record SqlServerChoice(int? ConnectionId, string? ServerName, string Display, bool IsDefault)
 {

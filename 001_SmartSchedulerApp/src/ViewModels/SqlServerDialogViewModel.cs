@@ -9,7 +9,7 @@ namespace SmartScheduler.App.ViewModels;
 
 /// <summary>
 /// Add / Edit SQL Server connection dialog.
-/// Block 4B No.3: <b>Add does not need a name or description</b> — choose a server
+/// <b>Add does not need a name or description</b> — choose a server
 /// (or type one), pick authentication, <b>Test</b>, then <b>Save</b>. Name + description
 /// stay blank and can be filled in later from the list via In-Line Editing.
 /// Test stores nothing: connection settings are applied to this form's state only

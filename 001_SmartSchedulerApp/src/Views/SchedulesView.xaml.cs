@@ -72,13 +72,13 @@ public partial class SchedulesView : UserControl
     private void HandleBulkEdit(IReadOnlyList<int> jobIds)
     {
         var vm = App.Services.GetRequiredService<BulkEditViewModel>();
-        var f = new BulkEditWindow(vm) { Owner = Window.GetWindow(this) };
+        var dialog = new BulkEditWindow(vm) { Owner = Window.GetWindow(this) };
         // ShowDialog blocks, so the data loads from the window's Loaded event once the dialog is
         // up. A load error is shown and the dialog closes.
-        f.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(f, () => vm.LoadAsync(jobIds));
+        dialog.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(dialog, () => vm.LoadAsync(jobIds));
         // The list reloads only when the dialog returns true. The reload is started without
         // waiting, so this method returns at once.
-        if (f.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
+        if (dialog.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
             _ = ReloadAndAnnounceAsync(schedulesVm, vm.UpdatedCount == 1
                 ? "1 schedule updated."
                 : $"{vm.UpdatedCount} schedules updated.");
@@ -87,9 +87,9 @@ public partial class SchedulesView : UserControl
     private void HandleCopy(int jobId)
     {
         var vm = App.Services.GetRequiredService<CopyScheduleViewModel>();
-        var f = new CopyScheduleWindow(vm) { Owner = Window.GetWindow(this) };
-        f.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(f, () => vm.LoadAsync(jobId));
-        if (f.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
+        var dialog = new CopyScheduleWindow(vm) { Owner = Window.GetWindow(this) };
+        dialog.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(dialog, () => vm.LoadAsync(jobId));
+        if (dialog.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
             _ = ReloadAndAnnounceAsync(schedulesVm, vm.CreatedCount == 1
                 ? "1 schedule copy created."
                 : $"{vm.CreatedCount} schedule copies created.");
@@ -106,11 +106,11 @@ public partial class SchedulesView : UserControl
 
     private void ShowEditor(ScheduleEditorViewModel vm, Func<Task> loader)
     {
-        var f = new ScheduleEditorWindow(vm) { Owner = Window.GetWindow(this) };
-        f.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(f, loader);
+        var dialog = new ScheduleEditorWindow(vm) { Owner = Window.GetWindow(this) };
+        dialog.Loaded += async (_, _) => await ErrorDetailsDialog.LoadOrCloseAsync(dialog, loader);
         // Unlike bulk edit and copy, a saved single edit reloads the list without a status
         // message.
-        if (f.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
+        if (dialog.ShowDialog() == true && DataContext is SchedulesViewModel schedulesVm)
             _ = schedulesVm.ForceReloadAsync();
     }
 
