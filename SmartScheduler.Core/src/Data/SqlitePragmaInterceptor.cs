@@ -10,8 +10,9 @@ namespace SmartScheduler.Core.Data;
 ///   and queue persistence all run against the same file without
 ///   the default DELETE-journal mode's exclusive-write behavior.
 /// - <c>PRAGMA busy_timeout=5000</c>: EF Core's connection pool opens multiple
-///   connections in parallel under load (e.g. scheduler tick + UI poll). The default busy_timeout of 0 means a second writer fails instantly
-///   with "database is locked" — even in WAL mode, where writes still serialize.
+///   connections in parallel under load (e.g. scheduler tick + UI poll). The default
+///   busy_timeout of 0 means a second writer fails instantly with "database is locked"
+///   — even in WAL mode, where writes still serialize.
 ///   5s gives every contended write a chance to land before surfacing an error.
 /// - <c>PRAGMA foreign_keys=ON</c>: SQLite doesn't enforce these by default; the
 ///   schema uses ON DELETE SET NULL / CASCADE, which need this on.

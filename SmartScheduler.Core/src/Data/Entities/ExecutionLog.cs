@@ -54,7 +54,7 @@ public class ExecutionLog
 
     /// <summary>
     /// One row per file this run produced (the .bak, each compressed variant).
-    /// Empty for logs written before artifacts were recorded and SQL-type runs that only report rollup
+    /// Empty for logs older than artifacts and SQL-type runs that only report rollup
     /// counters — the page falls back to those fields then.
     /// </summary>
     public ICollection<BackupArtifact> Artifacts { get; set; } = new List<BackupArtifact>();
